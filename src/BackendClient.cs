@@ -675,7 +675,7 @@ namespace BrariBex.VisualStudio
             {
                 ["request_id"] = requestId,
                 ["results"] = wire,
-                ["approval_mode"] = string.IsNullOrEmpty(approvalMode) ? "auto" : approvalMode,
+                ["approval_mode"] = string.IsNullOrEmpty(approvalMode) ? "ask" : approvalMode,
                 ["client_machine_tools"] = new JArray(LocalToolExecutor.MachineTools),
             };
             // The context object is serialized with the default JSON settings, not SerSettings, so
@@ -950,7 +950,9 @@ namespace BrariBex.VisualStudio
             // plain string value.
             var joined = string.Join("\n", dataLines);
             JToken payload;
-            try { payload = JToken.Parse(joined); }
+            // Date-shaped strings stay strings: a tool argument must reach the tool, and args_hash, as it was sent.
+            var reader = new JsonTextReader(new StringReader(joined)) { DateParseHandling = DateParseHandling.None };
+            try { payload = JToken.ReadFrom(reader); if (reader.Read()) payload = new JValue(joined); }
             catch { payload = new JValue(joined); }
             return new LoopEvent { Kind = eventType, Payload = payload };
         }

@@ -29,8 +29,8 @@ namespace BrariBex.VisualStudio
             // Nothing to send: no text, images or documents.
             if (string.IsNullOrWhiteSpace(text) && !hasImages && !hasDocs) return;
             var token = TokenStore.Get();
-            if (string.IsNullOrEmpty(token)) { Log.Write("send: NOT signed in (no token)"); Post(new { type = "error", text = "Not signed in — run \"BrariBex: Sign In\"." }); return; }
-            if (IsExpired(token)) { Log.Write("send: token expired -> prompt re-sign-in"); await HandleSessionExpiredAsync(); if (_signOutHold.Held) Post(new { type = "error", text = "You've been signed out, so this was not sent. You will be asked to sign in again when the run in progress finishes." }); return; }
+            if (string.IsNullOrEmpty(token)) { Log.Write("send: NOT signed in (no token)"); Post(new { type = "error", message = "Not signed in — run \"BrariBex: Sign In\"." }); return; }
+            if (IsExpired(token)) { Log.Write("send: token expired -> prompt re-sign-in"); await HandleSessionExpiredAsync(); if (_signOutHold.Held) Post(new { type = "error", message = "You've been signed out, so this was not sent. You will be asked to sign in again when the run in progress finishes." }); return; }
 
             // Conversation history block (prior turns as plain text — this endpoint has no
             // multi-turn messages array, so we fold prior turns into the prompt).
@@ -77,7 +77,7 @@ namespace BrariBex.VisualStudio
                 // Still on the same store: the person has to send it again.
                 if (_storeKey == historyStore)
                 {
-                    PostTo(runConv, new { type = "error", text = "Your message was not sent: the server changed in Tools > Options. Send it again." });
+                    PostTo(runConv, new { type = "error", message = "Your message was not sent: the server changed in Tools > Options. Send it again." });
                     return;
                 }
                 // Otherwise retry on the new store with the same images and files.
@@ -179,7 +179,7 @@ namespace BrariBex.VisualStudio
             {
                 Log.Write("send: not sent — the account signed in here changed before it went out");
                 Unrecord(question);
-                PostTo(runConv, new { type = "error", text = "Your message was not sent: the account signed in here changed before it went out." });
+                PostTo(runConv, new { type = "error", message = "Your message was not sent: the account signed in here changed before it went out." });
                 return;
             }
             _client.SetToken(connToken);
@@ -193,9 +193,9 @@ namespace BrariBex.VisualStudio
             // lane.
             _runs[runConv] = run;
             Claim(runConv);
-            PostTo(runConv, new { type = "running", value = true });
-            JToken pending = null, asked = null; JArray clientTools = null;
-            string finalAnswer = null, finalFrame = null;
+            PostTo(runConv, new { type = "running", running = true });
+            JToken pending = null; JObject asked = null; JObject clientTools = null;
+            string finalAnswer = null; JObject finalFrame = null;
             int streamedThinks = 0, pausedCursor = -1;
             bool sawFinal = false;
             string errorId = null; bool sawError = false;
@@ -208,24 +208,27 @@ namespace BrariBex.VisualStudio
                 try
                 {
                     run.Streaming = true;
-                    await _client.StreamLoopAsync(req, async d =>
+                    await _client.StreamLoopAsync(req, async ev =>
                     {
-                        switch ((string)d["t"])
+                        var d = ev.Payload as JObject ?? new JObject();
+                        string kind = Str(d["t"]) ?? ev.Kind;
+                        switch (kind)
                         {
                             case "run_id":
                             case "decided":
                                 // Once a run id or decision arrives, the run exists on the server.
                                 // From then on a transport failure is ridden out, never re-sent.
                                 opened = true; LearnIds(run, d);
-                                await StreamEventAsync(runConv, run, d);
+                                await StreamEventAsync(runConv, run, ev);
                                 break;
                             case "pending_approval": pending = new ChatPending(d); break;
                             case "pending_question": asked = new ChatPending(d); break;
-                            case "client_tools": clientTools = (JArray)d["calls"]; break;
-                            case "final": sawFinal = true; finalAnswer = (string)d["text"]; break;
+                            case "client_tools": clientTools = d; break;
+                            case "final": sawFinal = true; finalAnswer = (string)d["text"]; await StreamEventAsync(runConv, run, ev); break;
+                            case "parked": parked = ParkedException.From(d, null); LearnIds(run, d); break;
                             default:
-                                if ((string)d["t"] == "error") { errorId = (string)d["id"]; sawError = true; }
-                                if ((string)d["t"] == "checkpoint")
+                                if (kind == "error") { errorId = Str(d["error_id"]) ?? Str(d["id"]); sawError = true; }
+                                if (kind == "checkpoint")
                                 {
                                     // "Paused for tools (N)" — the server's own cursor
                                     // into the trace. Handed to the parked continuation
@@ -237,17 +240,19 @@ namespace BrariBex.VisualStudio
                                         pausedCursor = (int?)d["pausedCursor"] ?? -1;
                                     if ((string)d["reason"] == "client_tools")
                                     {
-                                        await LedgerInfoAsync(runConv, ChatLedger.ClaimPreimages(
-                                            await _client.GetJsonAsync(
-                                                "/_api/loop/runs/" + Uri.EscapeDataString((string)d["id"]) + "/messages")));
+                                        var lr = Str(d["id"]) ?? run.RunId;
+                                        if (lr != null)
+                                            await LedgerInfoAsync(runConv, ChatLedger.ClaimPreimages(
+                                                await _client.GetJsonAsync(
+                                                    "/_api/loop/runs/" + Uri.EscapeDataString(lr) + "/messages")));
                                     }
                                     else
                                     {
                                         if (d["answer"] != null) finalAnswer = (string)d["answer"];
-                                        if (d["checkpoint"] is JObject) finalFrame = d["checkpoint"].ToString(Newtonsoft.Json.Formatting.None);
+                                        if (d["checkpoint"] is JObject) finalFrame = (JObject)d["checkpoint"];
                                     }
                                 }
-                                await StreamEventAsync(runConv, run, d);
+                                await StreamEventAsync(runConv, run, ev);
                                 break;
                         }
                     }, run.Cts.Token, waiting => WaitingOn(runConv, waiting));
@@ -281,7 +286,7 @@ namespace BrariBex.VisualStudio
                 {
                     var owner = RunFor(runConv);        // only if this run still owns its own slot
                     if (owner != null) owner.Pending = pending;
-                    PostTo(runConv, new { type = "pending", pending });
+                    PostTo(runConv, new { type = "pending", approval = pending });
                     return;
                 }
                 else if (asked != null)
@@ -304,11 +309,11 @@ namespace BrariBex.VisualStudio
                     pending = run.Pending;
                     return;
                 }
-                else if (run.StopRequested) PostTo(runConv, new { type = "event", kind = "think", text = "(stopped)" });
+                else if (run.StopRequested) PostTo(runConv, new { type = "event", kind = "think", payload = "(stopped)" });
                 else if (!sawFinal && !run.Cts.IsCancellationRequested) PostTo(runConv, new { type = "endedUnexpectedly", errorId });
                 PostTo(runConv, new { type = "done" });
             }
-            catch (OperationCanceledException) { Log.Write("RunLoop cancelled"); if (run.StopRequested) PostTo(runConv, new { type = "event", kind = "think", text = "(stopped)" }); }
+            catch (OperationCanceledException) { Log.Write("RunLoop cancelled"); if (run.StopRequested) PostTo(runConv, new { type = "event", kind = "think", payload = "(stopped)" }); }
             catch (StillDownException sd)
             {
                 Log.Write($"RunLoop: {sd.Message}");
@@ -318,11 +323,11 @@ namespace BrariBex.VisualStudio
                 PostTo(runConv, new { type = "taskGone", message = TaskGoneText });
                 PostTo(runConv, new { type = "done" });
             }
-            catch (UnauthorizedAccessException) { Log.Write("RunLoop 401 -> session expired"); await HandleSessionExpiredAsync(); if (_signOutHold.Working > 1) PostTo(runConv, new { type = "error", text = "You've been signed out, so this was not sent. You will be asked to sign in again when the run in progress finishes." }); }
+            catch (UnauthorizedAccessException) { Log.Write("RunLoop 401 -> session expired"); await HandleSessionExpiredAsync(); if (_signOutHold.Working > 1) PostTo(runConv, new { type = "error", message = "You've been signed out, so this was not sent. You will be asked to sign in again when the run in progress finishes." }); }
             // The account seen on disk changed between send time and this send —
             // nothing of this conversation's went anywhere.
-            catch (AccountChangedException ace) { Log.Write($"RunLoop: {ace.Message}"); if (!opened) Unrecord(question); PostTo(runConv, new { type = "error", text = "Your message was not sent: the account signed in here changed while it waited for the appliance." }); }
-            catch (Exception ex) { Log.Error("RunLoop", ex); PostTo(runConv, new { type = "error", text = ex.Message }); }
+            catch (AccountChangedException ace) { Log.Write($"RunLoop: {ace.Message}"); if (!opened) Unrecord(question); PostTo(runConv, new { type = "error", message = "Your message was not sent: the account signed in here changed while it waited for the appliance." }); }
+            catch (Exception ex) { Log.Error("RunLoop", ex); PostTo(runConv, new { type = "error", message = ex.Message }); }
             finally
             {
                 // The answer is recorded however the run ended, into its own conversation, not the
@@ -333,7 +338,7 @@ namespace BrariBex.VisualStudio
                 // owning it clears the running flag and ends the slot.
                 if (_runs.TryGetValue(runConv, out var current) && current == run)
                 {
-                    PostTo(runConv, new { type = "running", value = false });
+                    PostTo(runConv, new { type = "running", running = false });
                     // The slot stays while an approval, offer or question waits for the person,
                     // since answering needs this run.
                     if (pending == null && run.Offer == null && run.Question == null) EndRun(runConv);

@@ -300,7 +300,7 @@ namespace BrariBex.VisualStudio
                     // A restart outcome is told as a task that is gone rather than as an error.
                     if (next.Restart)
                     {
-                        PostTo(conv, new { type = "taskGone", text = TaskGoneText });
+                        PostTo(conv, new { type = "taskGone", message = TaskGoneText });
                         PostTo(conv, new { type = "done" });
                         return false;
                     }

@@ -181,17 +181,17 @@ namespace BrariBex.VisualStudio
                 {
                     Log.Write("ApproveAsync: not sent — the account signed in here is not the one that started the task");
                     PostTo(conv, new { type = "error", message = (answer != null ? "Your answer" : "Your approval") + " was not sent: the account signed in here is not the one that started this task." });
+                    if (ReferenceEquals(RunFor(conv), cr)) { cr.Pending = card; cr.Question = question; }
                     ContinueWhiteboard(conv);
                     return;
                 }
                 _client.SetToken(login);
                 if (cr != null) cr.Handle(approvalId);
                 JObject resp;
-                // An id starting with 'r' goes to the round endpoint, anything else to the plain
-                // one. Both dereference cr, so this is reached only with a run in hand.
-                try { resp = await WhileModelWaitAsync(conv, cr, epoch, () => approvalId[0] == 'r'
-                ? _client.RoundApproveAsync(approvalId, approvals, approvalMode, approvalsObj == null, !_transcriptCap.AlreadyCaptured, _transcriptCap.Create, cr.Meta, answer, always)
-                : _client.ApproveAsync(approvalId, approvals, approvalMode, approvalsObj == null, cr.Meta, answer, always)); }
+                // An answer goes to the answer endpoint, an approval to the approve one.
+                try { resp = await WhileModelWaitAsync(conv, cr, epoch, () => answer != null
+                ? _client.AnswerAsync(answer, approvalMode, cr?.Supervisor, cr?.Cts.Token ?? CancellationToken.None, on => WaitingOn(conv, on))
+                : _client.ApproveAsync(approvalId, approvals, approvalMode, cr?.Supervisor, cr?.Cts.Token ?? CancellationToken.None, on => WaitingOn(conv, on), always)); }
                 catch (Exception e) when (TroubleOf(e, null) != null)
                 {
                     var next = await RideOutAsync(conv, cr, epoch, TroubleOf(e, e.Message));
@@ -220,7 +220,7 @@ namespace BrariBex.VisualStudio
                 if (pending != null && pending.Type != JTokenType.Null)
                 {
                     if (cr != null) cr.Pending = pending;
-                    PostTo(conv, new { type = "pending", card = pending });
+                    PostTo(conv, new { type = "pending", approval = pending });
                     return;
                 }
                 // The next question of the round comes up as a card the same way.
@@ -228,7 +228,7 @@ namespace BrariBex.VisualStudio
                 if (pq != null)
                 {
                     if (cr != null) cr.Question = pq;
-                    PostTo(conv, new { type = "question", card = pq });
+                    PostTo(conv, new { type = "question", question = pq });
                     return;
                 }
                 if (pendingCT != null && pendingCT.Type != JTokenType.Null)
@@ -251,7 +251,7 @@ namespace BrariBex.VisualStudio
                 // The finished round: its reasoning, its answer and the final payload.
                 var reasoning = resp?["final_reasoning"];
                 var finalReasoning = reasoning != null && reasoning.Type == JTokenType.String ? ((string)reasoning).Trim() : string.Empty;
-                if (!string.IsNullOrEmpty(finalReasoning)) PostTo(conv, new { type = "event", kind = "think", message = finalReasoning });
+                if (!string.IsNullOrEmpty(finalReasoning)) PostTo(conv, new { type = "event", kind = "think", payload = finalReasoning });
                 var answer2 = resp?["answer"];
                 if (answer2 != null && answer2.Type != JTokenType.Null && !string.IsNullOrEmpty((string)answer2))
                     RecordAnswerFor(conv, (string)answer2, resp, cr?.Meta);
@@ -278,18 +278,20 @@ namespace BrariBex.VisualStudio
                 // The kept question goes back on the card with BadAnswerText, since the run's slot
                 // was emptied before sending.
                 if (cr != null) cr.Question = question;
-                PostTo(conv, new { type = "question", card = question, message = BadAnswerText });
+                PostTo(conv, new { type = "question", question = question, message = BadAnswerText });
             }
             catch (AccountChangedException ace)
             {
                 Log.Write("ApproveAsync: " + ace.Message);
                 PostTo(conv, new { type = "error", message = (answer != null ? "Your answer" : "Your approval") + " was not sent: the account signed in here changed while it waited for the appliance." });
+                if (cr != null && ReferenceEquals(RunFor(conv), cr)) { cr.Pending = card; cr.Question = question; }
                 ContinueWhiteboard(conv);
             }
             catch (Exception e)
             {
                 PostTo(conv, new { type = "error", message = e.Message });
                 // Once the round has answered, the whiteboard is not resumed a second time.
+                if (!roundAnswered && cr != null && ReferenceEquals(RunFor(conv), cr)) { cr.Pending = card; cr.Question = question; }
                 if (!roundAnswered) ContinueWhiteboard(conv);
             }
             finally
@@ -388,8 +390,8 @@ namespace BrariBex.VisualStudio
             string user, pass;
             // Server URL first: each deployment has its own domains, so the domain picker
             // below has to already be pointed at the right server.
-            var givenUrl = await PromptTextAsync("BrariBex Sign In", "BrariBex server URL", curUrl, password: false);
-            var url = givenUrl?.Trim();
+            var answer = await PromptTextAsync("BrariBex Sign In", "BrariBex server URL", curUrl, password: false);
+            var url = answer?.Trim();
             if (string.IsNullOrEmpty(url)) return;
             if (!string.Equals(url, curUrl, StringComparison.OrdinalIgnoreCase))
             {
@@ -397,6 +399,7 @@ namespace BrariBex.VisualStudio
                 // The URL is saved on the main thread because the options page requires it.
                 opts.BaseUrl = url;
                 opts.SaveSettingsToStorage();
+                BrariBexPackage.Instance?.RefreshSettings();
             }
             // The probe carries no token: domains and login are asked of the new server before any
             // account is known.
@@ -429,8 +432,8 @@ namespace BrariBex.VisualStudio
                     names.Add("Local account");
                     names.AddRange(domObjs.Select(d => (string)d["name"]));
                 }
-                givenUrl = await PromptChoiceAsync("Sign in with…", "Choose how to sign in:", names, names[0]);
-                var picked = givenUrl;
+                answer = await PromptChoiceAsync("Sign in with…", "Choose how to sign in:", names, names[0]);
+                var picked = answer;
                 if (picked == null) return;
                 // A name missing from the list leaves domain null, which signs in as a local
                 // account.
@@ -440,8 +443,8 @@ namespace BrariBex.VisualStudio
 
             // The last user name signed in with is offered again.
             user = GetPref("lastUser") ?? string.Empty;
-            givenUrl = await PromptTextAsync("BrariBex Sign In", domain != null ? "Directory (AD) username" : "BrariBex username", user, password: false);
-            user = givenUrl?.Trim();
+            answer = await PromptTextAsync("BrariBex Sign In", domain != null ? "Directory (AD) username" : "BrariBex username", user, password: false);
+            user = answer?.Trim();
             if (string.IsNullOrEmpty(user)) return;
             pass = await PromptTextAsync("BrariBex Sign In", "Password for " + user, string.Empty, password: true);
             if (string.IsNullOrEmpty(pass)) return;
@@ -467,9 +470,9 @@ namespace BrariBex.VisualStudio
                     // allow another try; the third is rethrown and ends as a failed sign-in.
                     while (attempts < 3 && string.IsNullOrEmpty(token))
                     {
-                        givenUrl = await PromptTextAsync("BrariBex Sign In", "Code from your authenticator app for " + mfa.Username + " (or a recovery code)", string.Empty, password: false);
+                        answer = await PromptTextAsync("BrariBex Sign In", "Code from your authenticator app for " + mfa.Username + " (or a recovery code)", string.Empty, password: false);
                         // An empty code cancels the sign-in without a message.
-                        var code = givenUrl?.Trim(); if (string.IsNullOrEmpty(code)) return;
+                        var code = answer?.Trim(); if (string.IsNullOrEmpty(code)) return;
                         try { r = await probe.MfaVerifyAsync(mfa.MfaToken, code); token = r.Item1; role = r.Item2; }
                         catch (Exception ex) when (attempts < 2) { await NotifyAsync("BrariBex: " + ex.Message, OLEMSGICON.OLEMSGICON_WARNING); }
                         attempts++;

@@ -672,7 +672,7 @@ namespace BrariBex.VisualStudio
 
         private async Task<bool> ConfirmToolAsync(string name, JObject args)
         {
-            string detail = name == "run_shell" || name == "run_tests" ? ((string)args?["command"] ?? "(auto-detect test command)")
+            string detail = name == "run_shell" || name == "run_tests" ? ((string)args?["command"] ?? (name == "run_tests" ? "(auto-detect test command)" : "(no command)"))
                 : name == "git_commit" ? ((string)args?["message"] ?? string.Empty)
                 : ((string)args?["path"] ?? string.Empty);
             // Unless add_all is explicitly false, the commit stages everything. The porcelain

@@ -35,7 +35,7 @@ namespace BrariBex.VisualStudio
           case "send":
             await RunLoopAsync(
               (string)msg["text"] ?? string.Empty,
-              (string)msg[ApprovalModePrefKey],
+              (string)msg["approvalMode"],
               AsBool(msg["supervisor"]),
               AsBool(msg["verbose"]),
               AsStringArray(msg["images"]),
@@ -45,7 +45,7 @@ namespace BrariBex.VisualStudio
           case "approve":
           {
             JObject apps = msg["approvals"] as JObject ?? new JObject();
-            string chosen = (string)msg[ApprovalModePrefKey];
+            string chosen = (string)msg["approvalMode"];
             JArray always = msg["always"] as JArray;
             // Only non-empty string ids are kept; a missing "always" array passes null, which is
             // different from an empty array.
@@ -150,7 +150,7 @@ namespace BrariBex.VisualStudio
             await AnswerAsync(
               (string)msg["requestId"], (string)msg["questionId"],
               msg["choice"] as JArray, (string)msg["other"],
-              (string)msg[ApprovalModePrefKey]);
+              (string)msg["approvalMode"]);
             break;
           case "openDocument":
             await OpenDocumentAsync((string)msg["href"] ?? string.Empty, (string)msg["name"] ?? string.Empty);
@@ -209,7 +209,7 @@ namespace BrariBex.VisualStudio
       {
         // Any failure in a handler is sent to the panel as an error message instead of propagating
         // to the webview host.
-        Post(new { type = "error", text = error.Message });
+        Post(new { type = "error", message = error.Message });
       }
     }
   }

@@ -72,12 +72,12 @@ namespace BrariBex.VisualStudio
         {
             _host = host ?? throw new ArgumentNullException(nameof(host));
             _pkg = pkg ?? throw new ArgumentNullException(nameof(pkg));
-            _client = new BackendClient("http://localhost:7000", TokenStore.Get());
+            _client = new BackendClient(BrariBexPackage.Instance?.BackendUrl ?? BrariBexOptionsPage.DefaultBaseUrl, TokenStore.Get());
             _convId = NewId();
             _accountAtOpen = AccountOf(TokenStore.Get());
-            _sensorTimer = new Timer(_ => SensorTickAsync(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(10));
-            _sessionTimer = new Timer(_ => SessionTickAsync(), null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
-            _usbTimer = new Timer(_ => UsbTickAsync(), null, TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(30));
+            _sensorTimer = new Timer(s => _ = SensorTickAsync(), null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(10));
+            _sessionTimer = new Timer(s => _ = SessionTickAsync(), null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+            _usbTimer = new Timer(s => _ = UsbTickAsync(), null, TimeSpan.FromSeconds(20), TimeSpan.FromSeconds(30));
         }
 
         public void Post(object msg)
@@ -295,7 +295,7 @@ namespace BrariBex.VisualStudio
 
         private CallJournal Journal
             => System.Threading.LazyInitializer.EnsureInitialized(ref _journal, () => new CallJournal(
-                Path.Combine(StoreDir, "call-journal.jsonl"), null));
+                string.IsNullOrEmpty(StoreDir) ? null : Path.Combine(StoreDir, "call-journal.jsonl"), null));
 
         /// <summary>
         /// Returns false only when another holder has the lock file open, since FileShare.None
@@ -560,7 +560,7 @@ namespace BrariBex.VisualStudio
             PostTo(conv, new
             {
                 type = "error",
-                text = "Stopped: your sign-in is no longer accepted, so this run's machine " +
+                message = "Stopped: your sign-in is no longer accepted, so this run's machine " +
                        "tools were not run. Sign in again to continue.",
             });
         }
@@ -584,7 +584,7 @@ namespace BrariBex.VisualStudio
             try { TokenStore.Clear(); } catch { }
             _client.SetToken(null);
             await SendStateAsync();
-            Post(new { type = "error", text = "You've been signed out — please sign in again." });
+            Post(new { type = "error", message = "You've been signed out — please sign in again." });
         }
 
         // Executed only while still on the account the feature request was
