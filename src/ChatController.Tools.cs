@@ -32,9 +32,9 @@ namespace BrariBex.VisualStudio
             var left = path;
             if (isNew) File.WriteAllText(left = Path.Combine(dir, "current", name), "");
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-            var diff = (IVsDifferenceService)await _pkg.GetServiceAsync(typeof(SVsDifferenceService));
             var options = __VSDIFFSERVICEOPTIONS.VSDIFFOPT_RightFileIsTemporary | (isNew ? __VSDIFFSERVICEOPTIONS.VSDIFFOPT_LeftFileIsTemporary : 0);
-            diff.OpenComparisonWindow2(left, right, name + " (proposed)", path, isNew ? "(new file)" : path, name + " (proposed)", null, null, (uint)options);
+            if (await _pkg.GetServiceAsync(typeof(SVsDifferenceService)) is IVsDifferenceService diff)
+                diff.OpenComparisonWindow2(left, right, name + " (proposed)", path, isNew ? "(new file)" : path, name + " (proposed)", null, null, (uint)options);
         }
 
         /// <summary>`git status --porcelain` in the folder, clipped; null when git or the repository is missing. Never throws.</summary>

@@ -132,9 +132,11 @@ namespace BrariBex.Tests
             var dll = Path.Combine(Fixture.RepoRoot, "stubs", "backend", "bin", "Debug", "net10.0", "backend.dll");
             if (!File.Exists(dll)) throw new FileNotFoundException("build stubs/backend first (README's first command)", dll);
             Url = Fixture.FreeUrl();
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" --urls " + Url)
+            // Through sh, which stops the backend when its stdin (a pipe from this process) closes: at Dispose,
+            // or when the test process ends however it ends.
+            var psi = new ProcessStartInfo("/bin/sh", "-c 'dotnet \"$0\" --urls \"$1\" & read _; kill $!' \"" + dll + "\" " + Url)
             {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
             };
             foreach (var (name, value) in env) psi.EnvironmentVariables[name] = value;
             _process = Process.Start(psi);
@@ -142,7 +144,6 @@ namespace BrariBex.Tests
             _process.ErrorDataReceived += (s, e) => { if (e.Data != null) Console.Error.WriteLine("backend: " + e.Data); };
             _process.BeginOutputReadLine();
             _process.BeginErrorReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => Dispose();
             var until = DateTime.UtcNow.AddSeconds(60);
             while (true)
             {
@@ -161,7 +162,7 @@ namespace BrariBex.Tests
 
         public void Dispose()
         {
-            try { if (!_process.HasExited) _process.Kill(); } catch { }
+            try { _process.StandardInput.Close(); _process.WaitForExit(10000); } catch { }
         }
     }
 
@@ -310,6 +311,30 @@ namespace BrariBex.Tests
                 Window.Dispose();
             });
             Host.WaitIdle(TimeSpan.FromSeconds(10));
+            StopRuns();
+        }
+
+        // Runs this account left on the server would be picked up by the next test's "ready": stop them.
+        private void StopRuns()
+        {
+            var token = TokenStore.Get();
+            if (token == null) return;
+            try
+            {
+                var url = OnMain(() => Package.GetOptions().NormalizedBaseUrl);
+                using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) })
+                {
+                    http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+                    for (var i = 0; i < 50; i++)
+                    {
+                        var live = JObject.Parse(http.GetStringAsync(url + "/agent/runs").Result)["runs"].Where(r => !(bool)r["done"]).ToList();
+                        if (live.Count == 0) return;
+                        foreach (var r in live) http.PostAsync(url + "/agent/runs/" + Uri.EscapeDataString((string)r["run_id"]) + "/stop", null).Wait();
+                        Thread.Sleep(100);
+                    }
+                }
+            }
+            catch { /* a server that is down has no runs to stop */ }
         }
     }
 }

@@ -15,6 +15,15 @@ namespace BrariBex.Tests
     {
         private static string Spool => Path.Combine(Fixture.Store, "pending-reports.json");
 
+        // Shares write and delete, so reading never makes the reporter's own write fail.
+        private static string SpoolText()
+        {
+            using (var f = new FileStream(Spool, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+            using (var r = new StreamReader(f)) return r.ReadToEnd();
+        }
+
+        private static string[] SpoolLines() => SpoolText().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+
         private static void Until(Func<bool> done, string what, int ms = 20000)
         {
             var until = DateTime.UtcNow.AddMilliseconds(ms);
@@ -89,9 +98,9 @@ namespace BrariBex.Tests
                     try { throw new InvalidOperationException("GET https://bob:hunter2@example.test/x?token=abc123 failed"); }
                     catch (Exception e) { Log.Error("job15.flush", e); }
                 }
-                Until(() => File.ReadAllText(Spool).Contains("job15.flush"), "nothing was spooled");
+                Until(() => SpoolText().Contains("job15.flush"), "nothing was spooled");
                 Thread.Sleep(500);
-                Assert.Single(File.ReadAllLines(Spool), l => l.Contains("job15.flush"));
+                Assert.Single(SpoolLines(), l => l.Contains("job15.flush"));
             }
             using (new Chat(live, reset: false))
             {
@@ -138,19 +147,19 @@ namespace BrariBex.Tests
             Fixture.ResetStore();
             ErrorReporter.Configure(() => null, () => null);
             ErrorReporter.Report(new Fault("a", "at A.B() in a.cs:line 42"), op: "rules.dedup");
-            Until(() => File.ReadAllText(Spool).Contains("|rules.dedup|"), "nothing was spooled");
+            Until(() => SpoolText().Contains("|rules.dedup|"), "nothing was spooled");
             ErrorReporter.Report(new Fault("a", "at A.B() in a.cs:line 57"), op: "rules.dedup");
             ErrorReporter.Report(new Fault("a", "at A.B() in a.cs:line 42"), op: "rules.other");
-            Until(() => File.ReadAllText(Spool).Contains("|rules.other|"), "the other op was not spooled");
+            Until(() => SpoolText().Contains("|rules.other|"), "the other op was not spooled");
             Thread.Sleep(500);
-            Assert.Single(File.ReadAllLines(Spool), l => l.Contains("|rules.dedup|"));
+            Assert.Single(SpoolLines(), l => l.Contains("|rules.dedup|"));
 
             for (var i = 0; i < 55; i++)
             {
                 ErrorReporter.Report(new Fault("b", "at C.D()"), op: "rules.bound." + i);
-                Until(() => File.ReadAllText(Spool).Contains("|rules.bound." + i + "|"), "record " + i + " was not spooled");
+                Until(() => SpoolText().Contains("|rules.bound." + i + "|"), "record " + i + " was not spooled");
             }
-            var lines = File.ReadAllLines(Spool);
+            var lines = SpoolLines();
             Assert.Equal(50, lines.Length);
             Assert.DoesNotContain(lines, l => l.Contains("rules.dedup"));
         }
@@ -169,12 +178,12 @@ namespace BrariBex.Tests
             ErrorReporter.Configure(() => null, () => null);
             Fixture.ResetStore();
             ErrorReporter.Report(new Fault("c", "at E.F()"), op: "rules.flush");
-            Until(() => File.ReadAllText(Spool).Contains("|rules.flush|"), "nothing was spooled");
+            Until(() => SpoolText().Contains("|rules.flush|"), "nothing was spooled");
 
             // On the pool, as the package runs it: the delivery guard stays set on the thread that began it.
             ErrorReporter.Configure(() => Backend.Shared.Url, () => "not-a-token");
             Assert.Equal(0, Task.Run(ErrorReporter.FlushAsync).Result);
-            Assert.Contains("|rules.flush|", File.ReadAllText(Spool));
+            Assert.Contains("|rules.flush|", SpoolText());
 
             ErrorReporter.Configure(() => Backend.Shared.Url, () => token);
             Assert.True(Task.Run(ErrorReporter.FlushAsync).Result >= 1);

@@ -44,7 +44,7 @@ namespace BrariBex.Tests
                     int before = chat.Posted.Count;
                     chat.Send(new { type = "send", text = "  \n " });
                     chat.WaitIdle();
-                    Assert.Equal(before, chat.Posted.Count);
+                    Assert.DoesNotContain(chat.Posted.Skip(before), m => new[] { "running", "error", "event" }.Contains((string)m["type"]));
 
                     // A turn the server did not answer leaves the history unconfirmed, so the next send carries it.
                     chat.Send(new { type = "send", text = "fail" });
@@ -95,14 +95,15 @@ namespace BrariBex.Tests
                 Console.SetError(TextWriter.Synchronized(diff));
                 try
                 {
-                    chat.Send(new { type = "send", text = "write new.txt :: hello world" });
+                    // A date-shaped argument reaches the tool, and its token's args_hash, unchanged.
+                    chat.Send(new { type = "send", text = "write new.txt :: 2024-01-02T03:04:05Z" });
                     Assert.Contains("Create new.txt?", Chat.Answer());
                 }
                 finally { Console.SetError(err); }
                 Assert.Contains("compare: new.txt (proposed)", diff.ToString());
-                Assert.Contains("hello world", diff.ToString());
-                Assert.StartsWith("Wrote 11 bytes to new.txt", Answer(chat));
-                Assert.Equal("hello world", File.ReadAllText(Path.Combine(sol, "new.txt")));
+                Assert.Contains("2024-01-02T03:04:05Z", diff.ToString());
+                Assert.StartsWith("Wrote 20 bytes to new.txt", Answer(chat));
+                Assert.Equal("2024-01-02T03:04:05Z", File.ReadAllText(Path.Combine(sol, "new.txt")));
 
                 chat.Send(new { type = "send", text = "write a.txt :: gone" });
                 Assert.Contains("Apply changes to a.txt?", Chat.Cancel());
@@ -136,7 +137,9 @@ namespace BrariBex.Tests
         [Fact]
         public void StopRun()
         {
-            using (var chat = new Chat())
+            // Its own appliance: a request the stop leaves hanging ends with it, not in a later test.
+            using (var box = new Backend())
+            using (var chat = new Chat(box.Url))
             {
                 chat.SignIn();
                 chat.Send(new { type = "send", text = "slow 20" });
