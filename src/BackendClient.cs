@@ -710,8 +710,8 @@ namespace BrariBex.VisualStudio
             string json = JsonConvert.SerializeObject(req, SerSettings);
 
             using (var resp = await OpenAsync(
-                       () => NewRequest(HttpMethod.Post, "/agent/loop/stream",
-                           new StringContent(json, Encoding.UTF8, "application/json")),
+                       () => Streamed(NewRequest(HttpMethod.Post, "/agent/loop/stream",
+                           new StringContent(json, Encoding.UTF8, "application/json"))),
                        "stream", ct, onWait).ConfigureAwait(false))
             {
                 Log.Write("stream: HTTP " + (int)resp.StatusCode + " " + BaseUrl + "/agent/loop/stream");
@@ -792,6 +792,13 @@ namespace BrariBex.VisualStudio
             }
         }
 
+
+        /// A frame stream may be cut off mid-body by a stop, so its connection is not kept for reuse.
+        private static HttpRequestMessage Streamed(HttpRequestMessage req)
+        {
+            req.Headers.ConnectionClose = true;
+            return req;
+        }
 
         private static async Task ReadFramesAsync(HttpResponseMessage resp, Func<LoopEvent, Task> onEvent,
                                                   CancellationToken ct)
@@ -877,7 +884,7 @@ namespace BrariBex.VisualStudio
         /// the stream ends. Raises on a refused status or a broken read.
         public async Task AttachRunAsync(string runId, Func<LoopEvent, Task> onEvent, CancellationToken ct)
         {
-            using (var req = NewRequest(HttpMethod.Get, "/agent/runs/" + Uri.EscapeDataString(runId ?? string.Empty) + "/attach"))
+            using (var req = Streamed(NewRequest(HttpMethod.Get, "/agent/runs/" + Uri.EscapeDataString(runId ?? string.Empty) + "/attach")))
             using (var resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct)
                                          .ConfigureAwait(false))
             {

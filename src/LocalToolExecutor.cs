@@ -12,8 +12,8 @@ using Newtonsoft.Json.Linq;
 namespace BrariBex.VisualStudio
 {
     /// <summary>
-    /// Runs the agent's machine tools on this machine, inside the workspace root. Every failure comes back
-    /// as an unsuccessful <see cref="ToolResult"/>; only a cancellation ends it with an exception.
+    /// Runs the agent's machine tools on this machine; relative paths and commands start from the workspace root.
+    /// Every failure comes back as an unsuccessful <see cref="ToolResult"/>; only a cancellation ends it with an exception.
     /// </summary>
     internal sealed class LocalToolExecutor
     {

@@ -10,6 +10,7 @@
 //   Backend.Shared         the appliance stand-in (stubs/backend), started once as a child process on a free
 //                          loopback port. new Backend(("STANDIN_TOKEN_TTL_S","5")) starts an extra instance
 //                          with env vars (Dispose it). b.Url, b.Get(path) -> JToken, b.Log() -> GET /_standin/log.
+//                          Every instance stops when the test process ends.
 //
 //   using (var chat = new Chat(backendUrl: null, solution: null, file: null, selection: null, options: null, reset: true))
 //                          opens the chat exactly as the program does: store emptied (unless reset: false; the token
@@ -23,10 +24,13 @@
 //                                              returned) matching pred; fails the test on timeout
 //     chat.Posted                              snapshot of every posted message (JObject)
 //     chat.Skip()                              WaitFor looks only at messages posted from now on
-//     chat.WaitIdle(ms)                        until no handler started through the JoinableTaskFactory runs
+//     chat.WaitIdle(ms)                        until no task started through the JoinableTaskFactory since this chat
+//                                              began (its handlers in flight) runs; fails the test on timeout
 //     chat.Ready()                             sends {"type":"ready"} and returns the "state" message
 //     chat.SignIn(user = "alice", pass = null, code = null)   the real login flow, answering its dialogs;
 //                                              returns the final message box text ("...signed in as...")
+//     chat.Dispose()                           closes open dialogs, disposes the window, waits (10 s) until idle,
+//                                              and stops the runs the signed-in account left working on the server
 //   Dialogs (WinForms, modal on the main thread; answered as a person would):
 //     Chat.Dialog(ms)                          the open dialog form (waits for one)
 //     Chat.Answer(value = null, ms)            fills the dialog's TextBox, or picks `value` in its ListBox, or
@@ -75,7 +79,11 @@ namespace BrariBex.Tests
             Directory.CreateDirectory(AppData);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", AppData);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(Root, true); } catch { } };
+            // The test host ends without running exit handlers: remove the folders of test runs that have ended.
+            foreach (var old in Directory.GetDirectories(Path.GetTempPath(), "braribex-tests-*"))
+            {
+                try { if (!Directory.Exists("/proc/" + old.Substring(old.LastIndexOf('-') + 1))) Directory.Delete(old, true); } catch { }
+            }
         }
 
         public static string NewFolder()

@@ -73,14 +73,22 @@ namespace Microsoft.VisualStudio.Shell
     /// <summary>The main thread (STA, WinForms message loop) and the JoinableTaskFactory on it.</summary>
     public static class ThreadHelper
     {
-        private static readonly Lazy<JoinableTaskFactory> Factory = new Lazy<JoinableTaskFactory>(Start);
+        private static readonly Lazy<JoinableTaskContext> Context = new Lazy<JoinableTaskContext>(Start);
+        private static JoinableTaskFactory _factory;
         private static Thread _main;
 
-        /// <summary>Every task started through the factory; <see cref="WaitIdle"/> waits on it.</summary>
-        public static JoinableTaskCollection Collection { get; private set; }
-        public static JoinableTaskFactory JoinableTaskFactory => Factory.Value;
+        public static JoinableTaskFactory JoinableTaskFactory => _factory ?? StartCollection().Item2;
 
-        private static JoinableTaskFactory Start()
+        /// <summary>Tasks started through the factory from now on are joined to a new collection, which the
+        /// host waits on until idle (stand-in only).</summary>
+        public static Tuple<JoinableTaskCollection, JoinableTaskFactory> StartCollection()
+        {
+            var tasks = Context.Value.CreateCollection();
+            _factory = Context.Value.CreateFactory(tasks);
+            return Tuple.Create(tasks, _factory);
+        }
+
+        private static JoinableTaskContext Start()
         {
             JoinableTaskContext context = null;
             var ready = new ManualResetEventSlim();
@@ -95,20 +103,16 @@ namespace Microsoft.VisualStudio.Shell
             _main.SetApartmentState(ApartmentState.STA);
             _main.Start();
             ready.Wait();
-            Collection = context.CreateCollection();
-            return context.CreateFactory(Collection);
+            return context;
         }
 
         public static bool CheckAccess() => Thread.CurrentThread == _main;
 
         public static void ThrowIfNotOnUIThread([CallerMemberName] string callerMemberName = "")
         {
-            _ = Factory.Value;
+            _ = Context.Value;
             if (!CheckAccess()) throw new COMException(callerMemberName + " must be called on the UI thread.", unchecked((int)0x8001010E));
         }
-
-        /// <summary>Waits until no task started through the factory is running; false on timeout.</summary>
-        public static bool WaitIdle(TimeSpan timeout) => Collection == null || Collection.JoinTillEmptyAsync().Wait(timeout);
     }
 
     public static class VsTaskLibraryHelper

@@ -91,7 +91,7 @@ namespace Microsoft.Web.WebView2.Core
         public void ReceiveWebMessage(string json)
             => OnMain(() => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(json)));
 
-        /// <summary>The page asks for a permission (e.g. the microphone for dictation); returns the state the handlers set.</summary>
+        /// <summary>The page asks for a permission (the microphone, to dictate); returns the state the handlers set.</summary>
         public CoreWebView2PermissionState RequestPermission(CoreWebView2PermissionKind kind)
         {
             var e = new CoreWebView2PermissionRequestedEventArgs(kind);
