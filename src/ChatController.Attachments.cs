@@ -49,7 +49,7 @@ namespace BrariBex.VisualStudio
         {
             var conv = _convId;
             var root = (await SafeWorkspaceAsync())?.Root;
-            foreach (var file in await PickFilesAsync("All files|*.*", root))
+            foreach (var file in await PickFilesAsync("All files|*.*"))
             {
                 var path = RelativeTo(root, file).Replace('\\', '/');
                 if (Regex.IsMatch(path, @"[\s@]")) PostTo(conv, new { type = "error", message = path + " has a space or @ in its path, so it cannot be referenced — use Attach File instead." });

@@ -60,11 +60,12 @@ namespace BrariBex.VisualStudio
             }
         }
 
-        /// <summary>The files picked, none on Cancel.</summary>
-        private async Task<string[]> PickFilesAsync(string filter, string initialDirectory = null)
+        /// <summary>The files picked, starting in the solution folder; none on Cancel.</summary>
+        private async Task<string[]> PickFilesAsync(string filter)
         {
+            var root = (await SafeWorkspaceAsync())?.Root;
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
-            using (var dialog = new OpenFileDialog { Filter = filter, Multiselect = true, InitialDirectory = initialDirectory ?? string.Empty })
+            using (var dialog = new OpenFileDialog { Filter = filter, Multiselect = true, InitialDirectory = root ?? string.Empty })
                 return dialog.ShowDialog() == DialogResult.OK ? dialog.FileNames : new string[0];
         }
     }

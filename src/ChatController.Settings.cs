@@ -92,21 +92,17 @@ namespace BrariBex.VisualStudio
         // one, so it is the same on every machine; else its folder.
         private async Task<string> ProjectKeyAsync(string root)
         {
+            string origin = null;
             try
             {
-                string origin = null;
-                try
-                {
-                    var psi = new ProcessStartInfo("git", "-C \"" + root + "\" config --get remote.origin.url")
-                    { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
-                    using (var git = Process.Start(psi)) origin = (await git.StandardOutput.ReadToEndAsync()).Trim().ToLowerInvariant();
-                }
-                catch (Exception e) { Log.Write("project key: git not run: " + e.GetType().Name); }
-                if (string.IsNullOrEmpty(origin)) return HashKey(root.TrimEnd('\\', '/').ToLowerInvariant());
-                origin = Regex.Replace(origin, @"^([a-z][a-z0-9+.\-]*://)[^@/]*@", "$1").TrimEnd('/');
-                return HashKey(origin.EndsWith(".git", StringComparison.Ordinal) ? origin.Substring(0, origin.Length - 4) : origin);
+                var psi = new ProcessStartInfo("git", "-C \"" + root + "\" config --get remote.origin.url")
+                { UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true };
+                using (var git = Process.Start(psi)) origin = (await git.StandardOutput.ReadToEndAsync()).Trim().ToLowerInvariant();
             }
-            catch { return null; }
+            catch (Exception e) { Log.Write("project key: git not run: " + e.GetType().Name); }
+            if (string.IsNullOrEmpty(origin)) return HashKey(root.TrimEnd('\\', '/').ToLowerInvariant());
+            origin = Regex.Replace(origin, @"^([a-z][a-z0-9+.\-]*://)[^@/]*@", "$1").TrimEnd('/');
+            return HashKey(origin.EndsWith(".git", StringComparison.Ordinal) ? origin.Substring(0, origin.Length - 4) : origin);
         }
 
         // "true"/"false" as JSON or as text; anything else is null.

@@ -230,9 +230,9 @@ namespace BrariBex.VisualStudio
             try
             {
                 // The thread-static flag makes Report return at once for any exception raised on
-                // this thread while posting. Delivery failures therefore cannot start another
-                // report. After the first await the rest may run on another thread, and the
-                // finally resets the flag there.
+                // this thread while the post starts. Delivery failures therefore cannot start another
+                // report. After the first await the rest may run on another thread, so the flag is
+                // reset on this thread before it, and the finally resets it there.
                 _reporting = true;
                 using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) })
                 {
@@ -241,7 +241,9 @@ namespace BrariBex.VisualStudio
                     http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
                     var content = new StringContent(json, Encoding.UTF8, "application/json");
                     // TrimEnd avoids a double slash when the base URL ends with '/'.
-                    var resp = await http.PostAsync($"{baseUrl.TrimEnd('/')}/api/diagnostics/client", content).ConfigureAwait(false);
+                    var post = http.PostAsync($"{baseUrl.TrimEnd('/')}/api/diagnostics/client", content);
+                    _reporting = false;
+                    var resp = await post.ConfigureAwait(false);
                     if (resp.IsSuccessStatusCode) return true;
                     // 401 could be a transient token rotation: treat like an outage (spool, retry
                     // next session). Other 4xx (a malformed/redacted_empty event) is final — don't

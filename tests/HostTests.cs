@@ -180,7 +180,7 @@ namespace BrariBex.Tests
             ErrorReporter.Report(new Fault("c", "at E.F()"), op: "rules.flush");
             Until(() => SpoolText().Contains("|rules.flush|"), "nothing was spooled");
 
-            // On the pool, as the package runs it: the delivery guard stays set on the thread that began it.
+            // On the pool, as the package runs it.
             ErrorReporter.Configure(() => Backend.Shared.Url, () => "not-a-token");
             Assert.Equal(0, Task.Run(ErrorReporter.FlushAsync).Result);
             Assert.Contains("|rules.flush|", SpoolText());
