@@ -22,7 +22,11 @@ namespace BrariBex.VisualStudio
         private static readonly object _prefsGate = new object();
 
         // Null only for a key never set: a stored "" reads back as "".
-        private static string GetPref(string key) => (string)ReadPrefs()[key];
+        private static string GetPref(string key)
+        {
+            try { return (string)ReadPrefs()[key]; }
+            catch (Exception e) { Log.Write("prefs: unreadable just now: " + e.GetType().Name); return null; }
+        }
 
         // Never throws; null is stored as "".
         private static void SetPref(string key, string value)
@@ -39,12 +43,14 @@ namespace BrariBex.VisualStudio
             catch (Exception e) { Log.Write("prefs: " + key + " was not saved: " + e.GetType().Name); }
         }
 
-        // Prefs are shared by every window, so they are read again each time; a missing or
-        // damaged file reads as empty.
+        // Prefs are shared by every window, so they are read again each time. A missing or damaged
+        // file reads as empty; one that cannot be read just now throws, so no write drops the rest.
         private static JObject ReadPrefs()
         {
-            try { return File.Exists(PrefsPath) ? JObject.Parse(File.ReadAllText(PrefsPath)) : new JObject(); }
-            catch (Exception e) { Log.Write("prefs: unreadable: " + e.GetType().Name); return new JObject(); }
+            if (!File.Exists(PrefsPath)) return new JObject();
+            var text = File.ReadAllText(PrefsPath);
+            try { return JObject.Parse(text); }
+            catch (JsonReaderException) { return new JObject(); }
         }
 
         private static long NowMs() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();

@@ -203,7 +203,8 @@ namespace BrariBex.Tests
                 Chat.Answer(notes);
                 Assert.Equal("src/notes.md", (string)chat.WaitFor("refPicked")["path"]);
 
-                var png = Path.Combine(chat.Solution, "dot.png");
+                // (Outside the folder the picker lists: Mono's picker can hang making thumbnails of images there.)
+                var png = Path.Combine(Fixture.NewFolder(), "dot.png");
                 File.WriteAllBytes(png, new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 });
                 chat.Send(new { type = "pickImage" });
                 Chat.Answer(png);

@@ -100,7 +100,7 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         private static void OnMain(Action a)
-            => ThreadHelper.JoinableTaskFactory.RunAsync(async () => { await Task.Yield(); await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(); a(); }).FileAndForget("standin/webview2");
+            => ThreadHelper.JoinableTaskFactory.RunAsync(async () => { await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync(alwaysYield: true); a(); }).FileAndForget("standin/webview2");
     }
 }
 
