@@ -390,8 +390,8 @@ namespace BrariBex.VisualStudio
             string user, pass;
             // Server URL first: each deployment has its own domains, so the domain picker
             // below has to already be pointed at the right server.
-            var answer = await PromptTextAsync("BrariBex Sign In", "BrariBex server URL", curUrl, password: false);
-            var url = answer?.Trim();
+            var givenUrl = await PromptTextAsync("BrariBex Sign In", "BrariBex server URL", curUrl, password: false);
+            var url = givenUrl?.Trim();
             if (string.IsNullOrEmpty(url)) return;
             if (!string.Equals(url, curUrl, StringComparison.OrdinalIgnoreCase))
             {
@@ -432,8 +432,8 @@ namespace BrariBex.VisualStudio
                     names.Add("Local account");
                     names.AddRange(domObjs.Select(d => (string)d["name"]));
                 }
-                answer = await PromptChoiceAsync("Sign in with…", "Choose how to sign in:", names, names[0]);
-                var picked = answer;
+                givenUrl = await PromptChoiceAsync("Sign in with…", "Choose how to sign in:", names, names[0]);
+                var picked = givenUrl;
                 if (picked == null) return;
                 // A name missing from the list leaves domain null, which signs in as a local
                 // account.
@@ -443,8 +443,8 @@ namespace BrariBex.VisualStudio
 
             // The last user name signed in with is offered again.
             user = GetPref("lastUser") ?? string.Empty;
-            answer = await PromptTextAsync("BrariBex Sign In", domain != null ? "Directory (AD) username" : "BrariBex username", user, password: false);
-            user = answer?.Trim();
+            givenUrl = await PromptTextAsync("BrariBex Sign In", domain != null ? "Directory (AD) username" : "BrariBex username", user, password: false);
+            user = givenUrl?.Trim();
             if (string.IsNullOrEmpty(user)) return;
             pass = await PromptTextAsync("BrariBex Sign In", "Password for " + user, string.Empty, password: true);
             if (string.IsNullOrEmpty(pass)) return;
@@ -470,9 +470,9 @@ namespace BrariBex.VisualStudio
                     // allow another try; the third is rethrown and ends as a failed sign-in.
                     while (attempts < 3 && string.IsNullOrEmpty(token))
                     {
-                        answer = await PromptTextAsync("BrariBex Sign In", "Code from your authenticator app for " + mfa.Username + " (or a recovery code)", string.Empty, password: false);
+                        givenUrl = await PromptTextAsync("BrariBex Sign In", "Code from your authenticator app for " + mfa.Username + " (or a recovery code)", string.Empty, password: false);
                         // An empty code cancels the sign-in without a message.
-                        var code = answer?.Trim(); if (string.IsNullOrEmpty(code)) return;
+                        var code = givenUrl?.Trim(); if (string.IsNullOrEmpty(code)) return;
                         try { r = await probe.MfaVerifyAsync(mfa.MfaToken, code); token = r.Item1; role = r.Item2; }
                         catch (Exception ex) when (attempts < 2) { await NotifyAsync("BrariBex: " + ex.Message, OLEMSGICON.OLEMSGICON_WARNING); }
                         attempts++;

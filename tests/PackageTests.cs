@@ -295,7 +295,6 @@ namespace BrariBex.Tests
             {
                 chat.Ready();
                 chat.SignIn();
-                // (The stand-in delivers page messages in no fixed order, so each is let finish first.)
                 chat.Send(new { type = "setApprovalMode", mode = " Auto " });
                 chat.WaitIdle();
                 chat.Send(new { type = "setApprovalMode", mode = "sometimes" });
