@@ -675,7 +675,7 @@ namespace BrariBex.VisualStudio
             {
                 ["request_id"] = requestId,
                 ["results"] = wire,
-                ["approval_mode"] = string.IsNullOrEmpty(approvalMode) ? "ask" : approvalMode,
+                ["approval_mode"] = string.IsNullOrEmpty(approvalMode) ? "auto" : approvalMode,
                 ["client_machine_tools"] = new JArray(LocalToolExecutor.MachineTools),
             };
             // The context object is serialized with the default JSON settings, not SerSettings, so

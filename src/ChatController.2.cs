@@ -223,7 +223,7 @@ namespace BrariBex.VisualStudio
                                 break;
                             case "pending_approval": pending = new ChatPending(d); break;
                             case "pending_question": asked = new ChatPending(d); break;
-                            case "client_tools": clientTools = d; break;
+                            case "client_tools": clientTools = d; await StreamEventAsync(runConv, run, ev); break;
                             case "final": sawFinal = true; finalAnswer = (string)d["text"]; await StreamEventAsync(runConv, run, ev); break;
                             case "parked": parked = ParkedException.From(d, null); LearnIds(run, d); break;
                             default:

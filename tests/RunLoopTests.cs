@@ -183,8 +183,9 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 19: at a tool checkpoint the panel gets the run's claimed tool steps, each tagged with what this
-        // machine's journal shows: none before the call ran, done once a journal line says so.
+        // Job 19: at a tool checkpoint the panel gets every tool step the loop's messages claim, the conversation's
+        // earlier runs included, each tagged with what this machine's journal shows: the write that ran here done,
+        // the read not yet run none. The round itself is shown as it arrives on the stream.
         [Fact]
         public void LedgerAtCheckpoint()
         {
@@ -193,18 +194,14 @@ namespace BrariBex.Tests
             using (var chat = new Chat(solution: sol))
             {
                 chat.SignIn();
-                chat.Send(new { type = "send", text = "read a.txt" });
-                var item = chat.WaitFor("ledger")["items"].Single();
-                Assert.Equal(("read_file", "none"), ((string)item["tool"], (string)item["source"]));
-                Answer(chat);
+                chat.Send(new { type = "send", text = "write w.txt :: hello" });
+                Assert.Contains("Create w.txt?", Chat.Answer());
+                Assert.StartsWith("Wrote 5 bytes to w.txt", Answer(chat));
                 chat.WaitIdle();
-                // Another window of this machine ran the next run's call already (the journal is shared).
-                var n = int.Parse(((string)item["callId"]).Split('-', '.')[1]);
-                new ChatController.CallJournal(Path.Combine(Fixture.Store, "call-journal.jsonl"), null)
-                    .Done("other", "run-" + (n + 1), "ct-" + (n + 1) + ".1", "c-" + (n + 1) + ".1.1", "read_file", true, "x");
                 chat.Send(new { type = "send", text = "read a.txt" });
-                item = chat.WaitFor("ledger")["items"].Single();
-                Assert.Equal(("c-" + (n + 1) + ".1.1", "done", "x"), ((string)item["callId"], (string)item["source"], (string)item["summary"]));
+                var items = chat.WaitFor("ledger")["items"].Select(i => ((string)i["tool"], (string)i["source"], (string)i["summary"])).ToList();
+                Assert.Equal(new[] { ("write_file", "done", "Wrote 5 characters to " + Path.Combine(sol, "w.txt")), ("read_file", "none", null) }, items);
+                Assert.Equal("read_file", (string)chat.WaitFor("event", m => (string)m["kind"] == "client_tools")["payload"]["calls"][0]["name"]);
                 Answer(chat);
             }
         }

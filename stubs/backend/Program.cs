@@ -374,7 +374,11 @@ app.MapGet("/_api/loop/runs/{id}/messages", (HttpContext ctx, string id) =>
     if (u == null) return H.Detail(401, "Not signed in.");
     var r = box.Find(u, id);
     if (r == null) return H.Detail(404, "run not found");
-    lock (r) return H.J(new JsonObject { ["run_id"] = r.RunId, ["messages"] = r.Messages.DeepClone() });
+    // The loop's context: the earlier runs of the same conversation, then this run.
+    var messages = new JsonArray();
+    foreach (var x in box.Runs.Values.Where(x => x.User == u && x.Conv == r.Conv && x.N <= r.N).OrderBy(x => x.N))
+        lock (x) foreach (var m in x.Messages) messages.Add(m.DeepClone());
+    return H.J(new JsonObject { ["run_id"] = r.RunId, ["messages"] = messages });
 });
 
 app.Run();
@@ -418,7 +422,7 @@ namespace Standin
         readonly long _ttl;
         readonly byte[] _hmac = RandomNumberGenerator.GetBytes(32);
         readonly RSA _rsa = RSA.Create(2048);
-        public readonly string Pem, KeyId;
+        public readonly string Pem, KeyId, Boot = H.Hex(RandomNumberGenerator.GetBytes(4));   // tells one start's ids from another's
         public readonly ConcurrentDictionary<string, (string User, string Role, long Exp)> Tokens = new();
         public readonly ConcurrentDictionary<string, bool> Refreshed = new();
         public readonly ConcurrentDictionary<string, string> Mfa = new();
@@ -759,7 +763,7 @@ namespace Standin
         async Task<(string, bool)> Tool(string name, JsonObject args)
         {
             int i = ++_pauses;
-            string rid = "ct-" + N + "." + i, cid = "c-" + N + "." + i + ".1";
+            string rid = "ct-" + _box.Boot + "-" + N + "." + i, cid = "c-" + _box.Boot + "-" + N + "." + i + ".1";
             var started = DateTime.UtcNow;
             lock (this)
             {
