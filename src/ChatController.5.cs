@@ -614,8 +614,9 @@ namespace BrariBex.VisualStudio
         }
         // ── sealed requests ──────────────────────────────────────────────
         // The box's public key, fetched once per backend. A box that does not
-        // sign (or returns no key) yields a non-signing key; a pinned key id that
-        // does not match, or a failed fetch, yields null and the caller refuses.
+        // sign (or returns no key) yields a non-signing key when no key id is pinned;
+        // a pinned key id that does not match, or a failed fetch, yields null and
+        // the caller refuses.
         private async Task<BoxKey> EnsureBoxKeyAsync()
         {
             // Cached per backend: refetched when the backend changed. On failure
@@ -628,9 +629,10 @@ namespace BrariBex.VisualStudio
             try
             {
                 var pk = await _client.BoxPubkeyAsync();
-                if (pk == null || !pk.Signing || string.IsNullOrEmpty(pk.PublicPem) || string.IsNullOrEmpty(pk.KeyId))
-                    return _boxKey = new BoxKey { Signing = false };
                 string pin = ((await GetOptionsAsync()).PinnedKeyId ?? string.Empty).Trim();
+                // With a pin, a box that does not sign matches no pin either — REFUSE.
+                if (pk == null || !pk.Signing || string.IsNullOrEmpty(pk.PublicPem) || string.IsNullOrEmpty(pk.KeyId))
+                    return pin.Length > 0 ? null : _boxKey = new BoxKey { Signing = false };
                 // A pin mismatch is not cached. The backend stays recorded, but with _boxKey still
                 // null the next call fetches again.
                 if (pin.Length > 0 && pin != pk.KeyId) return null; // mismatch — REFUSE
