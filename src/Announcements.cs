@@ -47,8 +47,10 @@ namespace BrariBex.VisualStudio
             var items = new List<Announcement>();
             var followups = new Queue<Announcement>();
             var siteless = new List<Announcement>();
-            // A null said is treated as empty.
-            foreach (var a in said ?? new List<Announcement>())
+            // The response's own announcements, less those already said (a null said is treated
+            // as empty).
+            foreach (var a in From(resp).Where(n => said == null
+                || !said.Any(s => s.Kind == n.Kind && JToken.DeepEquals(s.Payload, n.Payload))))
             {
                 if (a.Kind == "followup") followups.Enqueue(a);
                 else siteless.Add(a);

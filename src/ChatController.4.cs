@@ -105,11 +105,12 @@ namespace BrariBex.VisualStudio
         // follow-up is recorded for the conversation as well.
         void PostAnnouncements(JObject resp, string conv, int from)
         {
-            var all = Announcements.From(resp);
-            // Only announcements at or after the trace position are posted, so the ones an earlier
-            // round already showed are not shown twice.
-            foreach (var a in Announcements.InTrace(resp, from, all))
+            // Think rows from the trace position on, and only the announcements this run has not
+            // shown yet, are posted, so the ones an earlier round already showed are not shown twice.
+            var said = RunFor(conv)?.Said ?? new List<Announcement>();
+            foreach (var a in Announcements.InTrace(resp, from, said))
             {
+                if (a.Kind != "think") said.Add(a);
                 if (a.Kind == "followup") RecordFollowupFor(conv, a.Payload);
                 PostTo(conv, new { type = "event", kind = a.Kind, payload = a.Payload });
             }

@@ -30,6 +30,8 @@ namespace BrariBex.VisualStudio
             public readonly HashSet<string> Taken = new HashSet<string>();
             public readonly List<string> PausesAsked = new List<string>();
             public readonly List<string> Reposted = new List<string>();
+            // Announcements already shown for this run.
+            public readonly List<Announcement> Said = new List<Announcement>();
             public readonly Dictionary<string, Round> Rounds = new Dictionary<string, Round>(StringComparer.Ordinal);
             public string LastRound;
             public readonly HashSet<string> Handled = new HashSet<string>(StringComparer.Ordinal);
