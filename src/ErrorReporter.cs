@@ -30,6 +30,7 @@ namespace BrariBex.VisualStudio
         private static readonly TimeSpan Window = TimeSpan.FromMinutes(1);
         private static readonly object Gate = new object();
         private static readonly Dictionary<string, DateTime> Recent = new Dictionary<string, DateTime>();
+        private static readonly object SpoolGate = new object();
 
         // §6 bounds.
         private const int MaxRecords = 50;
@@ -210,17 +211,17 @@ namespace BrariBex.VisualStudio
         private static async System.Threading.Tasks.Task DeliverOrSpoolAsync(string json, string key)
         {
             // Any false from DeliverAsync spools, including an unconfigured inbox.
-            if (await DeliverAsync(json).ConfigureAwait(false)) return;
+            if (await DeliverAsync(json).ConfigureAwait(false) != false) return;
             Spool(json, key);
         }
 
         /// <summary>
         /// POST to the diagnostics inbox. False means NOT delivered and THE CALLER DECIDES
-        /// (spool, or keep it in the spool). An unconfigured inbox/token is "not delivered",
-        /// never "delivered". ONE definition shared
+        /// (spool, or keep it in the spool); null means refused for good (dropped). An
+        /// unconfigured inbox/token is "not delivered", never "delivered". ONE definition shared
         /// by <see cref="DeliverOrSpoolAsync"/> and <see cref="FlushAsync"/> — no second copy of this logic.
         /// </summary>
-        private static async System.Threading.Tasks.Task<bool> DeliverAsync(string json)
+        private static async System.Threading.Tasks.Task<bool?> DeliverAsync(string json)
         {
             var baseUrl = _baseUrl();
             var token = _token();
@@ -249,10 +250,10 @@ namespace BrariBex.VisualStudio
                     // next session). Other 4xx (a malformed/redacted_empty event) is final — don't
                     // spool garbage forever.
                     int code = (int)resp.StatusCode;
-                    // A true return here means "stop retrying", not "delivered": other 4xx
+                    // A null return here means "stop retrying", not "delivered": other 4xx
                     // responses count as final and are dropped. 401 and every 5xx return false, so
                     // the caller spools the event or keeps it spooled.
-                    return code != 401 && code < 500; // retryable = spool and retry; final = drop
+                    return code != 401 && code < 500 ? (bool?)null : false; // retryable = spool and retry; final = drop
                 }
             }
             catch { return false; }
@@ -268,19 +269,22 @@ namespace BrariBex.VisualStudio
         {
             try
             {
-                var path = SpoolPath;
-                // The folder may not exist on first use.
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                var lines = ReadSpool();
-                // The same key as a pending record means the event is already waiting, so a second
-                // copy is not written. The match is a plain substring test against the envelope
-                // text this method writes.
-                if (lines.Any(l => l.Contains("\"__key\":" + J(key)))) return; // already waiting
-                lines.Add("{\"__key\":" + J(key) + ",\"payload\":" + json + "}");
-                while (lines.Count > MaxRecords) lines.RemoveAt(0); // bounds: drop oldest
-                while (lines.Sum(l => (long)l.Length) > MaxBytes && lines.Count > 1) lines.RemoveAt(0);
-                // The whole file is rewritten, so the bounds above hold after every append.
-                File.WriteAllLines(path, lines, Encoding.UTF8);
+                lock (SpoolGate)
+                {
+                    var path = SpoolPath;
+                    // The folder may not exist on first use.
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    var lines = ReadSpool();
+                    // The same key as a pending record means the event is already waiting, so a second
+                    // copy is not written. The match is a plain substring test against the envelope
+                    // text this method writes.
+                    if (lines.Any(l => l.Contains("\"__key\":" + J(key)))) return; // already waiting
+                    lines.Add("{\"__key\":" + J(key) + ",\"payload\":" + json + "}");
+                    while (lines.Count > MaxRecords) lines.RemoveAt(0); // bounds: drop oldest
+                    while (lines.Sum(l => (long)l.Length) > MaxBytes && lines.Count > 1) lines.RemoveAt(0);
+                    // The whole file is rewritten, so the bounds above hold after every append.
+                    File.WriteAllLines(path, lines, Encoding.UTF8);
+                }
             }
             catch { /* disk problem — never throw */ }
         }
@@ -321,19 +325,24 @@ namespace BrariBex.VisualStudio
                 // An unreadable line is left out of the kept list and disappears when the file is
                 // rewritten.
                 if (payload == null) continue; // unreadable line: drop
-                bool ok;
+                bool? ok;
                 try { ok = await DeliverAsync(payload).ConfigureAwait(false); }
                 catch { ok = false; }
                 // Failed records keep their original envelope line, so their dedupe key survives
-                // for Spool's check.
-                if (ok) sent++; else kept.Add(line);
+                // for Spool's check; refused ones are dropped and not counted.
+                if (ok == true) sent++; else if (ok == false) kept.Add(line);
             }
 
             try
             {
-                // An empty result removes the file, so PendingCount reads zero.
-                if (kept.Count == 0) File.Delete(SpoolPath);
-                else File.WriteAllLines(SpoolPath, kept, Encoding.UTF8);
+                lock (SpoolGate)
+                {
+                    // Records spooled while the flush ran are kept as well.
+                    kept.AddRange(ReadSpool().Except(lines));
+                    // An empty result removes the file, so PendingCount reads zero.
+                    if (kept.Count == 0) File.Delete(SpoolPath);
+                    else File.WriteAllLines(SpoolPath, kept, Encoding.UTF8);
+                }
             }
             catch { /* best-effort; the next flush retries whatever is still here */ }
             return sent;
