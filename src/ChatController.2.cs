@@ -285,7 +285,7 @@ namespace BrariBex.VisualStudio
                 if (pending != null)
                 {
                     var owner = RunFor(runConv);        // only if this run still owns its own slot
-                    if (owner != null) owner.Pending = pending;
+                    if (owner == run) owner.Pending = pending;
                     PostTo(runConv, new { type = "pending", approval = pending });
                     return;
                 }
@@ -359,7 +359,7 @@ namespace BrariBex.VisualStudio
             var runId = run?.RunId;
             var turnId = NewTurnId();
             var res = string.IsNullOrEmpty(runId) ? null
-                : await _client.InjectAsync(runId, t, turnId).ConfigureAwait(false);
+                : await _client.InjectAsync(runId, t, turnId);
             // Without a run id no request is made and the inject counts as failed. Success needs
             // an explicit ok of true.
             var ok = res != null && res.Value<bool?>("ok") == true;
