@@ -180,10 +180,12 @@ namespace BrariBex.Tests
             ErrorReporter.Report(new Fault("c", "at E.F()"), op: "rules.flush");
             Until(() => SpoolText().Contains("|rules.flush|"), "nothing was spooled");
 
-            // On the pool, as the package runs it.
+            // On the main thread: a report made there after the flush is still taken.
             ErrorReporter.Configure(() => Backend.Shared.Url, () => "not-a-token");
-            Assert.Equal(0, Task.Run(ErrorReporter.FlushAsync).Result);
+            Assert.Equal(0, Chat.OnMain(() => ErrorReporter.FlushAsync()).Result);
             Assert.Contains("|rules.flush|", SpoolText());
+            Chat.OnMain(() => ErrorReporter.Report(new Fault("d", "at G.H()"), op: "rules.guard"));
+            Until(() => SpoolText().Contains("|rules.guard|"), "a report on the thread that flushed was dropped");
 
             ErrorReporter.Configure(() => Backend.Shared.Url, () => token);
             Assert.True(Task.Run(ErrorReporter.FlushAsync).Result >= 1);

@@ -131,6 +131,14 @@ namespace BrariBex.Tests
                 chat.Send(new { type = "send", text = "read a.txt" });
                 Assert.StartsWith("a.txt has 3 lines", Answer(chat));
             }
+            // A pinned key id refuses an unsigned box, "Allow unsigned (dev)" or not.
+            using (var tap = new Tap(Backend.Shared.Url) { Unsigned = true })
+            using (var chat = new Chat(tap.Url, sol, options: o => { o.AllowUnsignedDev = true; o.PinnedKeyId = "k1"; }))
+            {
+                chat.SignIn();
+                chat.Send(new { type = "send", text = "read a.txt" });
+                Assert.EndsWith("(no_box_key).", Answer(chat));
+            }
         }
 
         // Job 7: Stop ends a run: the panel gets stopAnswered and "(stopped)", and the run's steps say stopped.
@@ -227,6 +235,17 @@ namespace BrariBex.Tests
             if (token != "") call["cap"] = new JObject { ["v"] = 1, ["typ"] = "braribex.cap", ["key_id"] = "k1", ["tool"] = "read_file" };
             if (token == "cap") call["cap_sig"] = Convert.ToBase64String(new byte[256]);
             Assert.Equal(refused, ChatController.CapRefusal(opts, key, call, "read_file", args, "r1", "c1", new HashSet<string>()));
+        }
+
+        // A response's own announcements are posted, less those already said, followups at their step.
+        [Fact]
+        public void AnnouncementsLeaveOutWhatWasSaid()
+        {
+            var resp = JObject.Parse(@"{""trace"":[{""thought"":""t0""},{""thought"":""t1""}],""announcements"":[
+                {""kind"":""followup"",""payload"":{""step"":1,""text"":""old""}},{""kind"":""followup"",""payload"":{""step"":1,""text"":""new""}}]}");
+            var said = Announcements.From(resp).Take(1).ToList();
+            var shown = Announcements.InTrace(resp, 0, said).Select(a => a.Payload is JObject p ? (string)p["thought"] ?? (string)p["text"] : null);
+            Assert.Equal(new[] { "t0", "new", "t1" }, shown);
         }
 
         // One path rule for the dialogs and the executor: both separators, absolute kept, relative under the root,
