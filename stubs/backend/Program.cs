@@ -52,80 +52,80 @@ app.Use(async (ctx, next) =>
 // ---- identity ----
 app.MapPost("/api/auth/login", async (HttpRequest req) =>
 {
-    var b = await H.Body(req);
-    string user = H.Str(b["username"]), pw = H.Str(b["password"]), dom = H.Str(b["domain"]);
-    if (!string.IsNullOrEmpty(dom) && dom != "corp") return H.Detail(401, "Unknown directory: " + dom);
-    if (user == null || !Box.Users.TryGetValue(user, out var u) || u.Pw != pw) return H.Detail(401, "Wrong user name or password.");
+    var b = await Helpers.Body(req);
+    string user = Helpers.Str(b["username"]), pw = Helpers.Str(b["password"]), dom = Helpers.Str(b["domain"]);
+    if (!string.IsNullOrEmpty(dom) && dom != "corp") return Helpers.Detail(401, "Unknown directory: " + dom);
+    if (user == null || !Box.Users.TryGetValue(user, out var u) || u.Pw != pw) return Helpers.Detail(401, "Wrong user name or password.");
     if (u.Mfa != null)
     {
-        var mt = "mfa-" + H.Hex(RandomNumberGenerator.GetBytes(12));
+        var mt = "mfa-" + Helpers.Hex(RandomNumberGenerator.GetBytes(12));
         box.Mfa[mt] = user;
         bool enrol = u.Mfa == "enrol";
-        return H.J(new JsonObject
+        return Helpers.Json(new JsonObject
         {
             ["mfa_required"] = true, ["mfa_token"] = mt, ["enrol"] = enrol, ["username"] = user, ["role"] = u.Role,
             ["detail"] = enrol ? "Set up a second factor before signing in here." : "Enter the code from your authenticator.",
         });
     }
-    return H.J(new JsonObject { ["access_token"] = box.Issue(user, u.Role), ["role"] = u.Role });
+    return Helpers.Json(new JsonObject { ["access_token"] = box.Issue(user, u.Role), ["role"] = u.Role });
 });
 
 app.MapPost("/api/auth/mfa/verify", async (HttpRequest req) =>
 {
-    var b = await H.Body(req);
-    var mt = H.Str(b["mfa_token"]) ?? "";
-    if (!box.Mfa.TryGetValue(mt, out var user)) return H.Detail(401, "This sign-in step has expired; sign in again.");
+    var b = await Helpers.Body(req);
+    var mt = Helpers.Str(b["mfa_token"]) ?? "";
+    if (!box.Mfa.TryGetValue(mt, out var user)) return Helpers.Detail(401, "This sign-in step has expired; sign in again.");
     var u = Box.Users[user];
-    if (u.Mfa != "123456") return H.Detail(403, "No second factor is set up for " + user + " yet.");
-    if ((H.Str(b["code"]) ?? "").Trim() != u.Mfa) return H.Detail(401, "That code is not right.");
+    if (u.Mfa != "123456") return Helpers.Detail(403, "No second factor is set up for " + user + " yet.");
+    if ((Helpers.Str(b["code"]) ?? "").Trim() != u.Mfa) return Helpers.Detail(401, "That code is not right.");
     box.Mfa.TryRemove(mt, out _);
-    return H.J(new JsonObject { ["access_token"] = box.Issue(user, u.Role), ["role"] = u.Role });
+    return Helpers.Json(new JsonObject { ["access_token"] = box.Issue(user, u.Role), ["role"] = u.Role });
 });
 
 app.MapPost("/api/auth/refresh", async (HttpContext ctx) =>
 {
-    var b = await H.Body(ctx.Request);
-    var old = H.Str(b["token"]) ?? "";
-    if (box.Auth(ctx) == null || !box.Tokens.TryGetValue(old, out var t) || t.Exp <= H.Now() || !box.Refreshed.TryAdd(old, true))
-        return H.Detail(401, "This session cannot be renewed.");
-    return H.J(new JsonObject { ["access_token"] = box.Issue(t.User, t.Role) });
+    var b = await Helpers.Body(ctx.Request);
+    var old = Helpers.Str(b["token"]) ?? "";
+    if (box.Auth(ctx) == null || !box.Tokens.TryGetValue(old, out var t) || t.Exp <= Helpers.Now() || !box.Refreshed.TryAdd(old, true))
+        return Helpers.Detail(401, "This session cannot be renewed.");
+    return Helpers.Json(new JsonObject { ["access_token"] = box.Issue(t.User, t.Role) });
 });
 
-app.MapGet("/api/auth/domains", () => H.J(new JsonObject
+app.MapGet("/api/auth/domains", () => Helpers.Json(new JsonObject
 {
     ["domains"] = new JsonArray(new JsonObject { ["id"] = "corp", ["name"] = "Corp directory" }),
 }));
 
-app.MapGet("/health", () => H.J(new JsonObject { ["status"] = "ok", ["runs"] = box.Runs.Values.Count(r => !r.Done) }));
+app.MapGet("/health", () => Helpers.Json(new JsonObject { ["status"] = "ok", ["runs"] = box.Runs.Values.Count(r => !r.Done) }));
 
 // ---- models ----
 app.MapGet("/models", (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
     var models = new JsonArray();
     foreach (var m in Box.Models) models.Add(new JsonObject { ["name"] = m });
-    return H.J(new JsonObject { ["models"] = models, ["active"] = box.Active.GetValueOrDefault(u, Box.Models[0]) });
+    return Helpers.Json(new JsonObject { ["models"] = models, ["active"] = box.Active.GetValueOrDefault(u, Box.Models[0]) });
 });
 
 app.MapPost("/models/active", async (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
-    var name = H.Str((await H.Body(ctx.Request))["name"]);
-    if (!Box.Models.Contains(name)) return H.Detail(404, "No such model.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
+    var name = Helpers.Str((await Helpers.Body(ctx.Request))["name"]);
+    if (!Box.Models.Contains(name)) return Helpers.Detail(404, "No such model.");
     box.Active[u] = name;
-    return H.J(new JsonObject { ["ok"] = true, ["active"] = name });
+    return Helpers.Json(new JsonObject { ["ok"] = true, ["active"] = name });
 });
 
 app.MapGet("/models/activity", (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
     var live = box.Runs.Values.Where(r => !r.Done).ToList();
     var models = new JsonArray();
     foreach (var m in Box.Models) models.Add(new JsonObject { ["name"] = m, ["busy"] = live.Count(r => r.Model == m) });
-    return H.J(new JsonObject
+    return Helpers.Json(new JsonObject
     {
         ["processing"] = live.Count > 0, ["attributable"] = live.Count(r => r.User == u),
         ["others"] = live.Count(r => r.User != u), ["models"] = models,
@@ -136,8 +136,8 @@ app.MapGet("/models/activity", (HttpContext ctx) =>
 app.MapGet("/api/governance/my-features", (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
-    return H.J(new JsonObject
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
+    return Helpers.Json(new JsonObject
     {
         ["server_transcript"] = 1, ["endpoint_control"] = Box.Users[u].Role == "admin", ["execution"] = true,
     });
@@ -145,70 +145,70 @@ app.MapGet("/api/governance/my-features", (HttpContext ctx) =>
 app.MapPost("/api/governance/endpoint-report", (Func<HttpContext, Task<IResult>>)(ctx => box.Keep(ctx, "endpoint_reports", false)));
 app.MapPost("/api/governance/usb-event", (Func<HttpContext, Task<IResult>>)(ctx => box.Keep(ctx, "usb_events", false)));
 app.MapPost("/api/diagnostics/client", (Func<HttpContext, Task<IResult>>)(ctx => box.Keep(ctx, "diagnostics", true)));
-app.MapGet("/_standin/log", () => { lock (box.Log) return H.J(box.Log.DeepClone()); });
+app.MapGet("/_standin/log", () => { lock (box.Log) return Helpers.Json(box.Log.DeepClone()); });
 
 // ---- box key ----
-app.MapGet("/agent/box_pubkey", (HttpContext ctx) => box.Auth(ctx) == null ? H.Detail(401, "Not signed in.")
-    : H.J(new JsonObject { ["signing"] = true, ["key_id"] = box.KeyId, ["public_pem"] = box.Pem }));
+app.MapGet("/agent/box_pubkey", (HttpContext ctx) => box.Auth(ctx) == null ? Helpers.Detail(401, "Not signed in.")
+    : Helpers.Json(new JsonObject { ["signing"] = true, ["key_id"] = box.KeyId, ["public_pem"] = box.Pem }));
 
 // ---- audio, uploads, artifacts, conversations ----
 app.MapPost("/v1/audio/transcriptions", async (HttpContext ctx) =>
 {
-    if (box.Auth(ctx) == null) return H.Detail(401, "Not signed in.");
-    if (!ctx.Request.HasFormContentType) return H.Detail(400, "Send the audio as multipart/form-data.");
+    if (box.Auth(ctx) == null) return Helpers.Detail(401, "Not signed in.");
+    if (!ctx.Request.HasFormContentType) return Helpers.Detail(400, "Send the audio as multipart/form-data.");
     var form = await ctx.Request.ReadFormAsync();
     var f = form.Files["file"];
-    if (f == null || f.Length == 0) return H.Detail(400, "No audio.");
-    var bytes = await H.Bytes(f);
+    if (f == null || f.Length == 0) return Helpers.Detail(400, "No audio.");
+    var bytes = await Helpers.Bytes(f);
     string lang = form["language"];
-    var text = H.Wav(bytes) ?? "(" + (f.ContentType ?? "audio") + ": " + bytes.Length + " bytes)";
+    var text = Helpers.Wav(bytes) ?? "(" + (f.ContentType ?? "audio") + ": " + bytes.Length + " bytes)";
     if (!string.IsNullOrEmpty(lang)) text += " [" + lang + "]";
-    return H.J(new JsonObject { ["text"] = text });
+    return Helpers.Json(new JsonObject { ["text"] = text });
 });
 
 app.MapPost("/api/uploads", async (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
-    if (!ctx.Request.HasFormContentType) return H.Detail(400, "Send the file as multipart/form-data.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
+    if (!ctx.Request.HasFormContentType) return Helpers.Detail(400, "Send the file as multipart/form-data.");
     var form = await ctx.Request.ReadFormAsync();
     var f = form.Files["file"];
-    if (f == null) return H.Detail(400, "No file.");
+    if (f == null) return Helpers.Detail(400, "No file.");
     string sid = form["conversation_id"];
     if (string.IsNullOrEmpty(sid)) sid = "up-" + box.Next();
     var name = Path.GetFileName(f.FileName ?? "file");
-    var bytes = await H.Bytes(f);
+    var bytes = await Helpers.Bytes(f);
     box.Artifacts[sid + "/" + name] = (u, bytes);
-    return H.J(new JsonObject
+    return Helpers.Json(new JsonObject
     {
-        ["ok"] = true, ["sid"] = sid, ["name"] = name, ["size"] = bytes.Length, ["sha256"] = H.Sha(bytes),
-        ["href"] = H.ArtifactHref(sid, name),
+        ["ok"] = true, ["sid"] = sid, ["name"] = name, ["size"] = bytes.Length, ["sha256"] = Helpers.Sha(bytes),
+        ["href"] = Helpers.ArtifactHref(sid, name),
     });
 });
 
 app.MapGet("/api/artifacts/{sid}/{name}", (HttpContext ctx, string sid, string name) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
-    if (!box.Artifacts.TryGetValue(sid + "/" + name, out var a)) return H.Detail(404, "not found");
-    if (a.Owner != u) return H.Detail(403, "not yours");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
+    if (!box.Artifacts.TryGetValue(sid + "/" + name, out var a)) return Helpers.Detail(404, "not found");
+    if (a.Owner != u) return Helpers.Detail(403, "not yours");
     return Results.Bytes(a.Data, "application/octet-stream", name);
 });
 
 app.MapDelete("/api/artifacts/{sid}/{name}", (HttpContext ctx, string sid, string name) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
-    if (!box.Artifacts.TryGetValue(sid + "/" + name, out var a)) return H.Detail(404, "not found");
-    if (a.Owner != u) return H.Detail(403, "not yours");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
+    if (!box.Artifacts.TryGetValue(sid + "/" + name, out var a)) return Helpers.Detail(404, "not found");
+    if (a.Owner != u) return Helpers.Detail(403, "not yours");
     box.Artifacts.TryRemove(sid + "/" + name, out _);
-    return H.J(new JsonObject { ["ok"] = true });
+    return Helpers.Json(new JsonObject { ["ok"] = true });
 });
 
 app.MapDelete("/api/conversations/{id}", (HttpContext ctx, string id) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
     box.Turns.TryRemove(u + "\n" + id, out var turns);
     int runs = 0;
     foreach (var r in box.Runs.Values.Where(r => r.User == u && r.Conv == id).ToList())
@@ -216,7 +216,7 @@ app.MapDelete("/api/conversations/{id}", (HttpContext ctx, string id) =>
         r.Stop.Cancel();
         if (box.Runs.TryRemove(r.RunId, out _)) runs++;
     }
-    return H.J(new JsonObject { ["ok"] = true, ["turns"] = turns?.Count ?? 0, ["runs"] = runs });
+    return Helpers.Json(new JsonObject { ["ok"] = true, ["turns"] = turns?.Count ?? 0, ["runs"] = runs });
 });
 
 // ---- the agent loop ----
@@ -224,14 +224,14 @@ app.MapPost("/agent/loop/stream", async (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
     if (u == null) { ctx.Response.StatusCode = 401; return; }
-    var b = await H.Body(ctx.Request);
+    var b = await Helpers.Body(ctx.Request);
     var run = new Run(box, u, b);
     var sub = new Sub(false);
     run.Subs.Add(sub);
     box.Runs[run.RunId] = run;
     _ = Task.Run(run.Go);
-    await H.StartSse(ctx);
-    try { await H.Pump(ctx, sub, run.Cut); }
+    await Helpers.StartSse(ctx);
+    try { await Helpers.Pump(ctx, sub, run.Cut); }
     finally { lock (run) run.Subs.Remove(sub); }
 });
 
@@ -248,16 +248,16 @@ app.MapGet("/agent/runs/{id}/attach", async (HttpContext ctx, string id) =>
         replay = new(run.Buffer);
         if (run.Point != null) end = run.Frames(true).ToList(); else run.Subs.Add(sub);
     }
-    await H.StartSse(ctx);
+    await Helpers.StartSse(ctx);
     try
     {
-        await H.Frame(ctx, "meta", new JsonObject
+        await Helpers.Frame(ctx, "meta", new JsonObject
         {
             ["t"] = "meta", ["run_id"] = run.RunId, ["loop_run_id"] = run.LoopId, ["conversation_id"] = run.Conv, ["state"] = run.State,
         }.ToJsonString());
-        foreach (var f in replay) await H.Frame(ctx, f.Item1, f.Item2);
-        if (end != null) foreach (var f in end) await H.Frame(ctx, f.Item1, f.Item2);
-        else await H.Pump(ctx, sub, 0);
+        foreach (var f in replay) await Helpers.Frame(ctx, f.Item1, f.Item2);
+        if (end != null) foreach (var f in end) await Helpers.Frame(ctx, f.Item1, f.Item2);
+        else await Helpers.Pump(ctx, sub, 0);
     }
     catch (Exception) when (ctx.RequestAborted.IsCancellationRequested) { }
     finally { lock (run) run.Subs.Remove(sub); }
@@ -270,99 +270,99 @@ app.MapPost("/agent/answer", (Func<HttpContext, Task<IResult>>)(ctx => Continue(
 app.MapPost("/agent/inject", async (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
-    var b = await H.Body(ctx.Request);
-    var run = box.Find(u, H.Str(b["run_id"]));
-    var text = (H.Str(b["message"]) ?? "").Trim();
-    if (run == null) return H.Detail(404, "run not found");
-    if (text.Length == 0) return H.Detail(400, "Empty follow-up.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
+    var b = await Helpers.Body(ctx.Request);
+    var run = box.Find(u, Helpers.Str(b["run_id"]));
+    var text = (Helpers.Str(b["message"]) ?? "").Trim();
+    if (run == null) return Helpers.Detail(404, "run not found");
+    if (text.Length == 0) return Helpers.Detail(400, "Empty follow-up.");
     lock (run)
     {
-        if (run.Done) return H.J(new JsonObject { ["ok"] = false, ["detail"] = "The run has ended." }, 409);
+        if (run.Done) return Helpers.Json(new JsonObject { ["ok"] = false, ["detail"] = "The run has ended." }, 409);
         var id = "in-" + run.N + "." + (run.Queue.Count + run.Delivered.Count + run.Withdrawn + 1);
-        run.Queue.Add((id, H.Str(b["client_turn_id"]), text));
-        return H.J(new JsonObject { ["ok"] = true, ["id"] = id });
+        run.Queue.Add((id, Helpers.Str(b["client_turn_id"]), text));
+        return Helpers.Json(new JsonObject { ["ok"] = true, ["id"] = id });
     }
 });
 
 app.MapPost("/agent/inject/withdraw", async (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
-    var b = await H.Body(ctx.Request);
-    var run = box.Find(u, H.Str(b["run_id"]));
-    var id = H.Str(b["id"]);
-    if (run == null) return H.Detail(404, "run not found");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
+    var b = await Helpers.Body(ctx.Request);
+    var run = box.Find(u, Helpers.Str(b["run_id"]));
+    var id = Helpers.Str(b["id"]);
+    if (run == null) return Helpers.Detail(404, "run not found");
     lock (run)
     {
         int i = run.Queue.FindIndex(q => q.Id == id);
-        if (i >= 0) { run.Queue.RemoveAt(i); run.Withdrawn++; return H.J(new JsonObject { ["ok"] = true, ["withdrawn"] = true }); }
-        if (run.Delivered.Contains(id)) return H.J(new JsonObject { ["ok"] = true, ["withdrawn"] = false });
+        if (i >= 0) { run.Queue.RemoveAt(i); run.Withdrawn++; return Helpers.Json(new JsonObject { ["ok"] = true, ["withdrawn"] = true }); }
+        if (run.Delivered.Contains(id)) return Helpers.Json(new JsonObject { ["ok"] = true, ["withdrawn"] = false });
     }
-    return H.Detail(404, "No such follow-up.");
+    return Helpers.Detail(404, "No such follow-up.");
 });
 
 app.MapPost("/agent/turns/ack", async (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
-    var b = await H.Body(ctx.Request);
-    var turns = box.Turns.GetValueOrDefault(u + "\n" + H.Str(b["conversation_id"]));
-    var aid = H.Str(b["assistant_turn_id"]);
-    if (turns == null) return H.Detail(404, "No such conversation.");
-    lock (turns) return H.J(new JsonObject { ["ok"] = true, ["acked"] = turns.Any(t => t.Id == aid) });
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
+    var b = await Helpers.Body(ctx.Request);
+    var turns = box.Turns.GetValueOrDefault(u + "\n" + Helpers.Str(b["conversation_id"]));
+    var aid = Helpers.Str(b["assistant_turn_id"]);
+    if (turns == null) return Helpers.Detail(404, "No such conversation.");
+    lock (turns) return Helpers.Json(new JsonObject { ["ok"] = true, ["acked"] = turns.Any(t => t.Id == aid) });
 });
 
 app.MapGet("/agent/runs", (HttpContext ctx) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
     var rows = new JsonArray();
     foreach (var r in box.Runs.Values.Where(r => r.User == u).OrderBy(r => r.N)) lock (r) rows.Add(r.Row());
-    return H.J(new JsonObject { ["runs"] = rows });
+    return Helpers.Json(new JsonObject { ["runs"] = rows });
 });
 
 app.MapPost("/agent/runs/{id}/resume", (HttpContext ctx, string id) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
     var r = box.Find(u, id);
-    if (r == null) return H.Detail(404, "run not found");
+    if (r == null) return Helpers.Detail(404, "run not found");
     lock (r)
     {
-        if (r.State != "parked") return H.Detail(409, "The run is " + r.State + ", not parked.");
+        if (r.State != "parked") return Helpers.Detail(409, "The run is " + r.State + ", not parked.");
         r.Unpark();
-        return H.J(new JsonObject { ["run_id"] = r.RunId, ["loop_run_id"] = r.LoopId }, 202);
+        return Helpers.Json(new JsonObject { ["run_id"] = r.RunId, ["loop_run_id"] = r.LoopId }, 202);
     }
 });
 
 app.MapGet("/agent/runs/{id}/steps", (HttpContext ctx, string id) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
     var r = box.Find(u, id);
-    if (r == null) return H.Detail(404, "run not found");
-    lock (r) return H.J(new JsonObject { ["steps"] = r.Steps.DeepClone(), ["stop_reason"] = r.StopReason });
+    if (r == null) return Helpers.Detail(404, "run not found");
+    lock (r) return Helpers.Json(new JsonObject { ["steps"] = r.Steps.DeepClone(), ["stop_reason"] = r.StopReason });
 });
 
 app.MapPost("/agent/runs/{id}/stop", (HttpContext ctx, string id) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
     var r = box.Find(u, id);
-    if (r == null) return H.Detail(404, "run not found");
+    if (r == null) return Helpers.Detail(404, "run not found");
     r.Stop.Cancel();
-    return H.J(new JsonObject { ["ok"] = true, ["was"] = r.State });
+    return Helpers.Json(new JsonObject { ["ok"] = true, ["was"] = r.State });
 });
 
 app.MapGet("/agent/runs/{id}/model_wait", (HttpContext ctx, string id) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
     var r = box.Find(u, id);
-    if (r == null) return H.Detail(404, "run not found");
+    if (r == null) return Helpers.Detail(404, "run not found");
     var held = r.HeldSince;
-    return H.J(new JsonObject
+    return Helpers.Json(new JsonObject
     {
         ["waiting"] = held != null, ["waited_s"] = held == null ? 0 : (int)(DateTime.UtcNow - held.Value).TotalSeconds,
     });
@@ -371,14 +371,14 @@ app.MapGet("/agent/runs/{id}/model_wait", (HttpContext ctx, string id) =>
 app.MapGet("/_api/loop/runs/{id}/messages", (HttpContext ctx, string id) =>
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
     var r = box.Find(u, id);
-    if (r == null) return H.Detail(404, "run not found");
+    if (r == null) return Helpers.Detail(404, "run not found");
     // The loop's context: the earlier runs of the same conversation, then this run.
     var messages = new JsonArray();
     foreach (var x in box.Runs.Values.Where(x => x.User == u && x.Conv == r.Conv && x.N <= r.N).OrderBy(x => x.N))
         lock (x) foreach (var m in x.Messages) messages.Add(m.DeepClone());
-    return H.J(new JsonObject { ["run_id"] = r.RunId, ["messages"] = messages });
+    return Helpers.Json(new JsonObject { ["run_id"] = r.RunId, ["messages"] = messages });
 });
 
 app.Run();
@@ -388,16 +388,16 @@ app.Run();
 async Task<IResult> Continue(HttpContext ctx, string field, bool answer)
 {
     var u = box.Auth(ctx);
-    if (u == null) return H.Detail(401, "Not signed in.");
-    var b = await H.Body(ctx.Request);
-    var id = H.Str(b[field]);
+    if (u == null) return Helpers.Detail(401, "Not signed in.");
+    var b = await Helpers.Body(ctx.Request);
+    var id = Helpers.Str(b[field]);
     var run = id == null ? null : box.Runs.Values.FirstOrDefault(r => r.User == u && r.Knows(id));
-    if (run == null) return H.Detail(404, "Nothing waits on " + field + " " + id + ".");
-    if (answer && !run.Fits(id, b)) return H.Detail(400, "answer does not fit");
+    if (run == null) return Helpers.Detail(404, "Nothing waits on " + field + " " + id + ".");
+    if (answer && !run.Fits(id, b)) return Helpers.Detail(400, "answer does not fit");
     var reply = run.Accept(id, b);
-    if (reply == null) return H.Detail(404, "Nothing waits on " + field + " " + id + ".");
+    if (reply == null) return Helpers.Detail(404, "Nothing waits on " + field + " " + id + ".");
     var r2 = await reply;
-    return r2 != null ? H.J(r2) : H.Detail(409, "The run ended (" + run.StopReason + ").");
+    return r2 != null ? Helpers.Json(r2) : Helpers.Detail(409, "The run ended (" + run.StopReason + ").");
 }
 
 namespace Standin
@@ -422,7 +422,7 @@ namespace Standin
         readonly long _ttl;
         readonly byte[] _hmac = RandomNumberGenerator.GetBytes(32);
         readonly RSA _rsa = RSA.Create(2048);
-        public readonly string Pem, KeyId, Boot = H.Hex(RandomNumberGenerator.GetBytes(4));   // tells one start's ids from another's
+        public readonly string Pem, KeyId, Boot = Helpers.Hex(RandomNumberGenerator.GetBytes(4));   // tells one start's ids from another's
         public readonly ConcurrentDictionary<string, (string User, string Role, long Exp)> Tokens = new();
         public readonly ConcurrentDictionary<string, bool> Refreshed = new();
         public readonly ConcurrentDictionary<string, string> Mfa = new();
@@ -438,7 +438,7 @@ namespace Standin
         {
             _ttl = ttl;
             Pem = _rsa.ExportSubjectPublicKeyInfoPem();
-            KeyId = "standin-" + H.Sha(_rsa.ExportSubjectPublicKeyInfo()).Substring(0, 8);
+            KeyId = "standin-" + Helpers.Sha(_rsa.ExportSubjectPublicKeyInfo()).Substring(0, 8);
         }
 
         public int Next() => Interlocked.Increment(ref _n);
@@ -446,13 +446,13 @@ namespace Standin
 
         public string Issue(string user, string role)
         {
-            long now = H.Now();
-            string head = H.B64Url(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
-            string body = H.B64Url(Encoding.UTF8.GetBytes(new JsonObject
+            long now = Helpers.Now();
+            string head = Helpers.B64Url(Encoding.UTF8.GetBytes("{\"alg\":\"HS256\",\"typ\":\"JWT\"}"));
+            string body = Helpers.B64Url(Encoding.UTF8.GetBytes(new JsonObject
             {
                 ["sub"] = user, ["user_id"] = user, ["role"] = role, ["iat"] = now, ["exp"] = now + _ttl, ["jti"] = Next(),
             }.ToJsonString()));
-            string tok = head + "." + body + "." + H.B64Url(HMACSHA256.HashData(_hmac, Encoding.ASCII.GetBytes(head + "." + body)));
+            string tok = head + "." + body + "." + Helpers.B64Url(HMACSHA256.HashData(_hmac, Encoding.ASCII.GetBytes(head + "." + body)));
             Tokens[tok] = (user, role, now + _ttl);
             return tok;
         }
@@ -462,7 +462,7 @@ namespace Standin
         {
             string h = ctx.Request.Headers.Authorization;
             if (h == null || !h.StartsWith("Bearer ")) return null;
-            return Tokens.TryGetValue(h.Substring(7).Trim(), out var t) && t.Exp > H.Now() ? t.User : null;
+            return Tokens.TryGetValue(h.Substring(7).Trim(), out var t) && t.Exp > Helpers.Now() ? t.User : null;
         }
 
         public Run Find(string user, string id) =>
@@ -473,12 +473,12 @@ namespace Standin
         public async Task<IResult> Keep(HttpContext ctx, string list, bool diagnostics)
         {
             var u = Auth(ctx);
-            if (u == null) return H.Detail(401, "Not signed in.");
-            var b = await H.Body(ctx.Request);
-            if (diagnostics && string.IsNullOrEmpty(H.Str(b["message"])) && string.IsNullOrEmpty(H.Str(b["stack"])))
-                return H.Detail(400, "An empty report.");
-            lock (Log) ((JsonArray)Log[list]).Add(new JsonObject { ["user"] = u, ["at"] = H.Now(), ["body"] = b });
-            return H.J(new JsonObject { ["ok"] = true });
+            if (u == null) return Helpers.Detail(401, "Not signed in.");
+            var b = await Helpers.Body(ctx.Request);
+            if (diagnostics && string.IsNullOrEmpty(Helpers.Str(b["message"])) && string.IsNullOrEmpty(Helpers.Str(b["stack"])))
+                return Helpers.Detail(400, "An empty report.");
+            lock (Log) ((JsonArray)Log[list]).Add(new JsonObject { ["user"] = u, ["at"] = Helpers.Now(), ["body"] = b });
+            return Helpers.Json(new JsonObject { ["ok"] = true });
         }
     }
 
@@ -490,7 +490,7 @@ namespace Standin
         public readonly string User, Conv, RunId, Model;
         public string LoopId, State = "live", Awaiting, ApprovalId, RequestId, Reason, StopReason;
         public bool Done;
-        public long Updated = H.Now();
+        public long Updated = Helpers.Now();
         public readonly List<string> Ids = new();
         public readonly List<Sub> Subs = new();
         public readonly List<(string, string)> Buffer = new();      // counted events, replayed on attach
@@ -519,9 +519,9 @@ namespace Standin
             _box = box; User = user; _req = req; N = box.NextRun();
             RunId = "run-" + N; LoopId = "loop-" + N + ".1";
             Ids.Add(RunId); Ids.Add(LoopId);
-            Conv = H.Str(req["context"]?["conversation_id"]) ?? "";
-            Model = H.Str(req["model"]) ?? box.Active.GetValueOrDefault(user, Box.Models[0]);
-            _msg = new Msg(H.Str(req["message"]) ?? "");
+            Conv = Helpers.Str(req["context"]?["conversation_id"]) ?? "";
+            Model = Helpers.Str(req["model"]) ?? box.Active.GetValueOrDefault(user, Box.Models[0]);
+            _msg = new Msg(Helpers.Str(req["message"]) ?? "");
             var mods = new Dictionary<string, string>();
             foreach (Match x in Regex.Matches(_msg.Line, @"(?<!\S)!(\w+)(?:=(\S+))?")) mods[x.Groups[1].Value] = x.Groups[2].Value;
             _line = Regex.Replace(_msg.Line, @"(?<!\S)!\w+(?:=\S+)?", "").Trim();
@@ -566,17 +566,17 @@ namespace Standin
             }, false);
 
             string answer;
-            var (p, text) = H.Split2(arg);
+            var (p, text) = Helpers.Split2(arg);
             switch (cmd)
             {
                 case "read":
                 {
                     await Think("I will read " + arg + " with read_file.", 300);
                     var (o, ok) = await Tool("read_file", new JsonObject { ["path"] = arg });
-                    var lines = H.Lines(o);
+                    var lines = Helpers.Lines(o);
                     answer = !ok ? "Could not read " + arg + ": " + o
-                        : arg + " has " + lines.Length + " lines, " + H.Words(o) + " words and " + Encoding.UTF8.GetByteCount(o) +
-                          " bytes; its first line is \"" + (lines.FirstOrDefault() ?? "") + "\" (sha256 " + H.Sha(Encoding.UTF8.GetBytes(o)).Substring(0, 12) + ").";
+                        : arg + " has " + lines.Length + " lines, " + Helpers.Words(o) + " words and " + Encoding.UTF8.GetByteCount(o) +
+                          " bytes; its first line is \"" + (lines.FirstOrDefault() ?? "") + "\" (sha256 " + Helpers.Sha(Encoding.UTF8.GetBytes(o)).Substring(0, 12) + ").";
                     break;
                 }
                 case "ls":
@@ -584,7 +584,7 @@ namespace Standin
                     var path = arg.Length > 0 ? arg : ".";
                     await Think("I will list " + path + " with list_dir.", 300);
                     var (o, ok) = await Tool("list_dir", new JsonObject { ["path"] = path });
-                    var names = H.Lines(o).Select(s => s.Trim()).Where(s => s.Length > 0).OrderBy(s => s, StringComparer.Ordinal).ToList();
+                    var names = Helpers.Lines(o).Select(s => s.Trim()).Where(s => s.Length > 0).OrderBy(s => s, StringComparer.Ordinal).ToList();
                     answer = !ok ? "Could not list " + path + ": " + o
                         : path + " holds " + names.Count + " entries: " + string.Join(", ", names.Take(10)) + (names.Count > 10 ? ", …" : "") + ".";
                     break;
@@ -593,7 +593,7 @@ namespace Standin
                 {
                     await Think("I will write " + Encoding.UTF8.GetByteCount(text) + " bytes to " + p + " with write_file.", 300);
                     var (o, ok) = await Tool("write_file", new JsonObject { ["path"] = p, ["content"] = text });
-                    answer = ok ? "Wrote " + Encoding.UTF8.GetByteCount(text) + " bytes to " + p + " (" + H.Lines(o).FirstOrDefault() + ")."
+                    answer = ok ? "Wrote " + Encoding.UTF8.GetByteCount(text) + " bytes to " + p + " (" + Helpers.Lines(o).FirstOrDefault() + ")."
                         : "Could not write " + p + ": " + o;
                     break;
                 }
@@ -601,7 +601,7 @@ namespace Standin
                 {
                     await Think("I will run `" + arg + "` with run_shell.", 300);
                     var (o, ok) = await Tool("run_shell", new JsonObject { ["command"] = arg });
-                    var lines = H.Lines(o);
+                    var lines = Helpers.Lines(o);
                     var last = lines.LastOrDefault(s => s.Trim().Length > 0) ?? "";
                     answer = "`" + arg + "` " + (ok ? "gave " : "failed with ") + lines.Length + " output lines; the last reads \"" + last + "\".";
                     break;
@@ -620,7 +620,7 @@ namespace Standin
                     var b = await Pause("approval", "approval", id);
                     var ap = b["approvals"] as JsonObject;
                     bool Yes(string k) => ap?[k] is JsonValue v && v.GetValueKind() == JsonValueKind.True;
-                    var always = (b["always"] as JsonArray)?.Select(H.Str).Where(s => s != null).ToList() ?? new();
+                    var always = (b["always"] as JsonArray)?.Select(Helpers.Str).Where(s => s != null).ToList() ?? new();
                     answer = "a1 (run_shell `" + arg + "`) " + (Yes("a1") ? "approved" : "denied") + "; a2 (write_file notes.txt) " +
                              (Yes("a2") ? "approved" : "denied") + "." + (always.Count > 0 ? " Always allowed here: " + string.Join(", ", always) + "." : "");
                     break;
@@ -638,9 +638,9 @@ namespace Standin
                         ["multiple"] = false, ["allow_other"] = true,
                     };
                     var b = await Pause("question", "answer", id);
-                    var other = H.Str(b["other"]);
-                    answer = other != null ? "You wrote: " + other.Trim() + " (" + H.Words(other) + " words)."
-                        : "You chose " + string.Join(", ", ((JsonArray)b["choice"]).Select(H.Str)) + ".";
+                    var other = Helpers.Str(b["other"]);
+                    answer = other != null ? "You wrote: " + other.Trim() + " (" + Helpers.Words(other) + " words)."
+                        : "You chose " + string.Join(", ", ((JsonArray)b["choice"]).Select(Helpers.Str)) + ".";
                     break;
                 }
                 case "slow":
@@ -650,7 +650,7 @@ namespace Standin
                     Deliver();
                     lock (this)
                         answer = "Did " + n + " steps. " + (Followups.Count == 0 ? "No follow-ups arrived."
-                            : "Follow-ups received: " + string.Join("; ", Followups.Select((f, i) => (i + 1) + ". \"" + f + "\" (" + H.Words(f) + " words)")) + ".");
+                            : "Follow-ups received: " + string.Join("; ", Followups.Select((f, i) => (i + 1) + ". \"" + f + "\" (" + Helpers.Words(f) + " words)")) + ".");
                     break;
                 }
                 case "park":
@@ -684,7 +684,7 @@ namespace Standin
                     var bytes = Encoding.UTF8.GetBytes(text);
                     await Think("Writing the document " + p + ".", 300);
                     _box.Artifacts[sid + "/" + p] = (User, bytes);
-                    answer = "[" + p + "](" + H.ArtifactHref(sid, p) + ") — " + bytes.Length + " bytes, sha256 " + H.Sha(bytes).Substring(0, 12) + ".";
+                    answer = "[" + p + "](" + Helpers.ArtifactHref(sid, p) + ") — " + bytes.Length + " bytes, sha256 " + Helpers.Sha(bytes).Substring(0, 12) + ".";
                     break;
                 }
                 case "down":
@@ -698,12 +698,12 @@ namespace Standin
                 }
                 default:
                 {
-                    var words = H.Words(m.Text);
-                    var images = (_req["images"] as JsonArray)?.Select(H.Str).Where(s => s != null).ToList() ?? new();
+                    var words = Helpers.Words(m.Text);
+                    var images = (_req["images"] as JsonArray)?.Select(Helpers.Str).Where(s => s != null).ToList() ?? new();
                     await Think("Reading your message: " + words + " words.", 300);
                     await Think("Looking at what came with it: " + images.Count + " image(s), " + m.Docs.Count + " document(s).", 300);
                     var sb = new StringBuilder("You wrote " + words + " words and " + m.Text.Length + " characters");
-                    if (images.Count > 0) sb.Append("; " + images.Count + " image(s) of " + string.Join(", ", images.Select(H.ImageBytes)) + " bytes");
+                    if (images.Count > 0) sb.Append("; " + images.Count + " image(s) of " + string.Join(", ", images.Select(Helpers.ImageBytes)) + " bytes");
                     if (m.Docs.Count > 0) sb.Append("; " + m.Docs.Count + " document(s): " + string.Join(", ", m.Docs.Select(d => d.Name + " (" + d.Text.Length + " chars)")));
                     if (m.Refs > 0) sb.Append("; " + m.Refs + " referenced file(s)");
                     if (m.HistoryLines > 0) sb.Append("; " + m.HistoryLines + " lines of recent conversation");
@@ -725,7 +725,7 @@ namespace Standin
             {
                 if (counted) Buffer.Add((kind, json));
                 foreach (var s in Subs) s.Ch.Writer.TryWrite((kind, json));
-                Updated = H.Now();
+                Updated = Helpers.Now();
             }
         }
 
@@ -781,7 +781,7 @@ namespace Standin
             });
             var b = await Pause("tools", null, rid);
             var res = b["results"]?[cid] as JsonObject;
-            var obs = H.Str(res?["observation"]) ?? "";
+            var obs = Helpers.Str(res?["observation"]) ?? "";
             bool ok = res?["success"] is JsonValue v && v.GetValueKind() == JsonValueKind.True;
             lock (this)
             {
@@ -845,7 +845,7 @@ namespace Standin
         void Reach(string point)
         {
             Point = point;
-            Updated = H.Now();
+            Updated = Helpers.Now();
             foreach (var s in Subs)
             {
                 foreach (var f in Frames(s.Attach)) s.Ch.Writer.TryWrite(f);
@@ -916,15 +916,15 @@ namespace Standin
             var arr = new JsonArray();
             foreach (var c in _calls)
             {
-                long now = H.Now();
+                long now = Helpers.Now();
                 var cap = new JsonObject
                 {
                     ["v"] = 1, ["typ"] = "braribex.cap", ["key_id"] = _box.KeyId, ["tool"] = c.Name,
-                    ["args_hash"] = "sha256:" + H.Sha(Encoding.UTF8.GetBytes(H.Canon(c.Args))),
+                    ["args_hash"] = "sha256:" + Helpers.Sha(Encoding.UTF8.GetBytes(Helpers.Canon(c.Args))),
                     ["request_id"] = _rid, ["call_id"] = c.Id, ["iat"] = now, ["exp"] = now + 600,
-                    ["nonce"] = H.Hex(RandomNumberGenerator.GetBytes(12)),
+                    ["nonce"] = Helpers.Hex(RandomNumberGenerator.GetBytes(12)),
                 };
-                var sig = _box.Sign(H.Canon(cap));
+                var sig = _box.Sign(Helpers.Canon(cap));
                 if (_tamper) { sig[7] ^= 0x5a; _tamper = false; }
                 arr.Add(new JsonObject
                 {
@@ -943,10 +943,10 @@ namespace Standin
             lock (this)
             {
                 if (_pauseId != id || _input == null || Point != "question") return true;
-                var other = H.Str(b["other"]);
+                var other = Helpers.Str(b["other"]);
                 if (other != null) return other.Trim().Length > 0;
-                var choice = (b["choice"] as JsonArray)?.Select(H.Str).ToList();
-                var opts = ((JsonArray)_pending["options"]).Select(H.Str).ToList();
+                var choice = (b["choice"] as JsonArray)?.Select(Helpers.Str).ToList();
+                var opts = ((JsonArray)_pending["options"]).Select(Helpers.Str).ToList();
                 return choice != null && choice.Count == 1 && choice.All(x => x != null && opts.Contains(x));
             }
         }
@@ -1030,11 +1030,11 @@ namespace Standin
         }
     }
 
-    static class H
+    static class Helpers
     {
         public static long Now() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        public static IResult J(JsonNode o, int status = 200) => Results.Content(o.ToJsonString(), "application/json; charset=utf-8", null, status);
-        public static IResult Detail(int status, string d) => J(new JsonObject { ["detail"] = d }, status);
+        public static IResult Json(JsonNode o, int status = 200) => Results.Content(o.ToJsonString(), "application/json; charset=utf-8", null, status);
+        public static IResult Detail(int status, string d) => Json(new JsonObject { ["detail"] = d }, status);
         public static string Str(JsonNode n) => n is JsonValue v && v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>() : null;
         public static string Hex(byte[] b) => Convert.ToHexString(b).ToLowerInvariant();
         public static string Sha(byte[] b) => Hex(SHA256.HashData(b));
