@@ -508,11 +508,11 @@ namespace BrariBex.VisualStudio
             if (supervisorMode != null) body["supervisor_mode"] = supervisorMode.Value;
             // Capabilities the user has allowed for the whole conversation,
             // carried at every decision.
-            var always_ = new JArray();
+            var alwaysNames = new JArray();
             if (always != null)
                 foreach (var name in always)
-                    if (!string.IsNullOrEmpty(name)) always_.Add(name);
-            if (always_.Count > 0) body["always"] = always_;
+                    if (!string.IsNullOrEmpty(name)) alwaysNames.Add(name);
+            if (alwaysNames.Count > 0) body["always"] = alwaysNames;
             body["context"] = new JObject { ["client_caps"] = ClientCapabilities.Json };
             return await ContinuationAsync("/agent/approve", body, "approve", ct, onWait)
                 .ConfigureAwait(false);

@@ -40,8 +40,8 @@ namespace BrariBex.VisualStudio
             // newer run's screen.
             var stop = new Func<bool>(() => run.StopRequested || run.Cts.IsCancellationRequested || epoch != _accountEpoch || !ReferenceEquals(RunFor(conv), run));
             var following = RoundPreview.FollowAsync(rid,
-                _ => _client.ListRunsAsync(_),
-                (id, on, _) => _client.AttachRunAsync(id, on, _),
+                ct => _client.ListRunsAsync(ct),
+                (id, on, ct) => _client.AttachRunAsync(id, on, ct),
                 payload => { lock (gate) { if (ended) return; posted++; PostTo(conv, new { type = "event", kind = "token", payload }); } },
                 stop, cts.Token);
             try { return await round().ConfigureAwait(false); }
@@ -234,14 +234,12 @@ namespace BrariBex.VisualStudio
                 }
                 if (pendingCT != null && pendingCT.Type != JTokenType.Null)
                 {
-                    var cts = pendingCT as JObject ?? new JObject();
+                    var tools = pendingCT as JObject ?? new JObject();
                     var mode = approvalMode ?? "ask";
                     var trLen = trace?.Count ?? 0;
-                    var ep = epoch;
-                    bool wasRound = false; JObject loopMeta = cr?.Meta; RunState cr2 = cr;
                     // When the client tools do not carry the run on, it is ended here, but only if
                     // it is still this conversation's run.
-                    if (!await RunClientToolsAsync(cts, mode, trLen, ep, wasRound, conv, loopMeta, cr2))
+                    if (!await RunClientToolsAsync(tools, mode, trLen, epoch, false, conv, cr?.Meta, cr))
                         if (ReferenceEquals(RunFor(conv), cr))
                         {
                             EndRun(conv);
@@ -253,9 +251,9 @@ namespace BrariBex.VisualStudio
                 var reasoning = resp?["final_reasoning"];
                 var finalReasoning = reasoning != null && reasoning.Type == JTokenType.String ? ((string)reasoning).Trim() : string.Empty;
                 if (!string.IsNullOrEmpty(finalReasoning)) PostTo(conv, new { type = "event", kind = "think", payload = finalReasoning });
-                var answer2 = resp?["answer"];
-                if (answer2 != null && answer2.Type != JTokenType.Null && !string.IsNullOrEmpty((string)answer2))
-                    RecordAnswerFor(conv, (string)answer2, resp, cr?.Meta);
+                var finalAnswer = resp?["answer"];
+                if (finalAnswer != null && finalAnswer.Type != JTokenType.Null && !string.IsNullOrEmpty((string)finalAnswer))
+                    RecordAnswerFor(conv, (string)finalAnswer, resp, cr?.Meta);
                 PostTo(conv, new { type = "event", kind = "final", payload = resp });
                 AckRendered(conv, resp);
                 PostTo(conv, new { type = "done" });
@@ -297,8 +295,7 @@ namespace BrariBex.VisualStudio
             }
             finally
             {
-                int n = --_approvesInFlight;
-                if (n == 0) PostTo(conv, new { type = "running", running = false });
+                if (--_approvesInFlight == 0) PostTo(conv, new { type = "running", running = false });
                 // Runs after every path, early returns included, so the sign-out hold sees the run
                 // end.
                 await RunStoppedWorkingAsync();
@@ -391,8 +388,8 @@ namespace BrariBex.VisualStudio
             string user, pass;
             // Server URL first: each deployment has its own domains, so the domain picker
             // below has to already be pointed at the right server.
-            var givenUrl = await PromptTextAsync("BrariBex Sign In", "BrariBex server URL", curUrl, password: false);
-            var url = givenUrl?.Trim();
+            var answer = await PromptTextAsync("BrariBex Sign In", "BrariBex server URL", curUrl, password: false);
+            var url = answer?.Trim();
             if (string.IsNullOrEmpty(url)) return;
             if (!string.Equals(url, curUrl, StringComparison.OrdinalIgnoreCase))
             {
@@ -433,8 +430,7 @@ namespace BrariBex.VisualStudio
                     names.Add("Local account");
                     names.AddRange(domObjs.Select(d => (string)d["name"]));
                 }
-                givenUrl = await PromptChoiceAsync("Sign in with…", "Choose how to sign in:", names, names[0]);
-                var picked = givenUrl;
+                var picked = await PromptChoiceAsync("Sign in with…", "Choose how to sign in:", names, names[0]);
                 if (picked == null) return;
                 // A name missing from the list leaves domain null, which signs in as a local
                 // account.
@@ -444,8 +440,8 @@ namespace BrariBex.VisualStudio
 
             // The last user name signed in with is offered again.
             user = GetPref("lastUser") ?? string.Empty;
-            givenUrl = await PromptTextAsync("BrariBex Sign In", domain != null ? "Directory (AD) username" : "BrariBex username", user, password: false);
-            user = givenUrl?.Trim();
+            answer = await PromptTextAsync("BrariBex Sign In", domain != null ? "Directory (AD) username" : "BrariBex username", user, password: false);
+            user = answer?.Trim();
             if (string.IsNullOrEmpty(user)) return;
             pass = await PromptTextAsync("BrariBex Sign In", "Password for " + user, string.Empty, password: true);
             if (string.IsNullOrEmpty(pass)) return;
@@ -471,9 +467,9 @@ namespace BrariBex.VisualStudio
                     // allow another try; the third is rethrown and ends as a failed sign-in.
                     while (attempts < 3 && string.IsNullOrEmpty(token))
                     {
-                        givenUrl = await PromptTextAsync("BrariBex Sign In", "Code from your authenticator app for " + mfa.Username + " (or a recovery code)", string.Empty, password: false);
+                        answer = await PromptTextAsync("BrariBex Sign In", "Code from your authenticator app for " + mfa.Username + " (or a recovery code)", string.Empty, password: false);
                         // An empty code cancels the sign-in without a message.
-                        var code = givenUrl?.Trim(); if (string.IsNullOrEmpty(code)) return;
+                        var code = answer?.Trim(); if (string.IsNullOrEmpty(code)) return;
                         try { r = await probe.MfaVerifyAsync(mfa.MfaToken, code); token = r.Item1; role = r.Item2; }
                         catch (Exception ex) when (attempts < 2) { await NotifyAsync("BrariBex: " + ex.Message, OLEMSGICON.OLEMSGICON_WARNING); }
                         attempts++;
@@ -536,8 +532,7 @@ namespace BrariBex.VisualStudio
             _storeKey = key; _storeBase = _client?.BaseUrl;
             AdoptLegacyStore(account);
             _convId = NewId(); _history = new List<ConversationTurn>();
-            bool recovered;
-            var stored = LoadConversations(out recovered, out _storeLine);
+            var stored = LoadConversations(out _, out _storeLine);
             // The first stored conversation becomes the open one; with none stored, a fresh id and
             // empty history stay.
             if (stored.Count > 0) { _convId = stored[0].Id ?? _convId; _history = stored[0].Turns ?? new List<ConversationTurn>(); }

@@ -44,7 +44,7 @@ namespace BrariBex.VisualStudio
             break;
           case "approve":
           {
-            JObject apps = msg["approvals"] as JObject ?? new JObject();
+            JObject approvals = msg["approvals"] as JObject ?? new JObject();
             string chosen = (string)msg["approvalMode"];
             JArray always = msg["always"] as JArray;
             // Only non-empty string ids are kept; a missing "always" array passes null, which is
@@ -54,7 +54,7 @@ namespace BrariBex.VisualStudio
                       .Select(alwaysTok => (string)alwaysTok).Where(alwaysId => !string.IsNullOrEmpty(alwaysId)).ToArray();
             await ApproveAsync(
               (string)msg["approvalId"] ?? string.Empty,
-              apps, chosen, null, alwaysIds);
+              approvals, chosen, null, alwaysIds);
             break;
           }
           case "setApprovalMode":

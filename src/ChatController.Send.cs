@@ -429,10 +429,10 @@ namespace BrariBex.VisualStudio
                 return;
             }
             try { UnderStoreLock(() => {
-                var convs = LoadConversations(out var okA, out var bad, null);
-                TellStore(bad);
+                var convs = LoadConversations(out var writable, out var trouble, null);
+                TellStore(trouble);
                 // An unreadable store is left untouched rather than rewritten from a partial load.
-                if (!okA) return;
+                if (!writable) return;
                 var convo = convs.FirstOrDefault(x => x.Id == conv);
                 // A conversation the person DELETED since this run started —
                 // the follow-up records nothing.

@@ -380,9 +380,9 @@ namespace BrariBex.VisualStudio
                 {
                     // Only unread text goes back, and only into a chat that
                     // is still stored.
-                    var items = LoadConversations(out bool okx, out var why, null);
+                    var items = LoadConversations(out bool writable, out var why, null);
                     TellStore(why);
-                    if (!okx) return;
+                    if (!writable) return;
                     var c = items.FirstOrDefault(x => x.Id == conv);
                     if (c == null) return;
                     // Handed-back text is appended to anything already waiting, never put in its

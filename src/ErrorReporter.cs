@@ -169,7 +169,7 @@ namespace BrariBex.VisualStudio
         /// JSON string escaping WITHOUT a framework serializer: Visual Studio loads extensions
         /// against whatever Newtonsoft.Json version the host ships. Same wire shape either way.
         /// </summary>
-        private static string J(string s)
+        private static string JsonString(string s)
         {
             var b = new StringBuilder("\"");
             foreach (var c in s ?? string.Empty)
@@ -193,15 +193,15 @@ namespace BrariBex.VisualStudio
         private static string BuildPayload(string type, string message, string stack, string component, string op, string severity)
         {
             return "{"
-                + "\"app\":" + J(App) + ","
-                + "\"app_version\":" + J(_version) + ","
-                + "\"os\":" + J("windows") + ","
-                + "\"component\":" + J(component) + ","
-                + "\"op\":" + J(op) + ","
-                + "\"exc_type\":" + J(type) + ","
-                + "\"message\":" + J(message) + ","
-                + "\"stack\":" + J(stack) + ","
-                + "\"severity\":" + J(severity)
+                + "\"app\":" + JsonString(App) + ","
+                + "\"app_version\":" + JsonString(_version) + ","
+                + "\"os\":" + JsonString("windows") + ","
+                + "\"component\":" + JsonString(component) + ","
+                + "\"op\":" + JsonString(op) + ","
+                + "\"exc_type\":" + JsonString(type) + ","
+                + "\"message\":" + JsonString(message) + ","
+                + "\"stack\":" + JsonString(stack) + ","
+                + "\"severity\":" + JsonString(severity)
                 + "}";
         }
 
@@ -278,8 +278,8 @@ namespace BrariBex.VisualStudio
                     // The same key as a pending record means the event is already waiting, so a second
                     // copy is not written. The match is a plain substring test against the envelope
                     // text this method writes.
-                    if (lines.Any(l => l.Contains("\"__key\":" + J(key)))) return; // already waiting
-                    lines.Add("{\"__key\":" + J(key) + ",\"payload\":" + json + "}");
+                    if (lines.Any(l => l.Contains("\"__key\":" + JsonString(key)))) return; // already waiting
+                    lines.Add("{\"__key\":" + JsonString(key) + ",\"payload\":" + json + "}");
                     while (lines.Count > MaxRecords) lines.RemoveAt(0); // bounds: drop oldest
                     while (lines.Sum(l => (long)l.Length) > MaxBytes && lines.Count > 1) lines.RemoveAt(0);
                     // The whole file is rewritten, so the bounds above hold after every append.
