@@ -55,7 +55,7 @@ namespace BrariBex.VisualStudio
                 // On .NET Framework the per-host limit is held by the ServicePoint. It is only
                 // raised here and never lowered below a higher existing value. A malformed base
                 // URL throws inside the try and is ignored.
-                var sp = System.Net.ServicePointManager.FindServicePoint(new Uri(baseUrl));
+                var sp = ServicePointManager.FindServicePoint(new Uri(baseUrl));
                 if (sp.ConnectionLimit < ConnectionsToAppliance) sp.ConnectionLimit = ConnectionsToAppliance;
             }
             catch { }
@@ -746,9 +746,8 @@ namespace BrariBex.VisualStudio
                     try
                     {
                         // Headers only are awaited, so the body can be read as a stream of frames.
-                        var made = _http.SendAsync(make(), HttpCompletionOption.ResponseHeadersRead, ct)
+                        resp = await _http.SendAsync(make(), HttpCompletionOption.ResponseHeadersRead, ct)
                             .ConfigureAwait(false);
-                        resp = await made;
                     }
                     catch (Exception e) when (!ct.IsCancellationRequested && Recovery.IsUnsent(e))
                     {

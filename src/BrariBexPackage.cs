@@ -42,7 +42,7 @@ namespace BrariBex.VisualStudio
 
         public string BackendUrl => Settings.BackendUrl;
 
-        protected override async Task InitializeAsync(System.Threading.CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
+        protected override async Task InitializeAsync(CancellationToken cancellationToken, IProgress<ServiceProgressData> progress)
         {
             await base.InitializeAsync(cancellationToken, progress);
 
@@ -57,7 +57,7 @@ namespace BrariBex.VisualStudio
             ErrorReporter.Configure(() => _instance?.Settings?.BackendUrl, () => TokenStore.Get());
             // The flush runs fire-and-forget on the thread pool, and its errors are swallowed so
             // package load does not wait on or fail because of it.
-            System.Threading.Tasks.Task.Run(async () => { try { await ErrorReporter.FlushAsync().ConfigureAwait(false); } catch { } });
+            Task.Run(async () => { try { await ErrorReporter.FlushAsync().ConfigureAwait(false); } catch { } });
 
             // If the service is unavailable, the command is not registered and nothing is logged.
             if (await GetServiceAsync(typeof(IMenuCommandService)) is OleMenuCommandService commandService)
@@ -84,7 +84,7 @@ namespace BrariBex.VisualStudio
             }).FileAndForget("braribex/vs/openchat");
         }
 
-        public async System.Threading.Tasks.Task ShowChatAsync()
+        public async Task ShowChatAsync()
         {
             await JoinableTaskFactory.SwitchToMainThreadAsync(DisposalToken);
             var window = await ShowToolWindowAsync(typeof(ChatToolWindow), 0, create: true, cancellationToken: DisposalToken);

@@ -108,7 +108,7 @@ namespace BrariBex.VisualStudio
                 case JTokenType.Integer:
                 {
                     object raw = ((JValue)x).Value;
-                    if (raw is System.Numerics.BigInteger bi)
+                    if (raw is BigInteger bi)
                         return bi.ToString(CultureInfo.InvariantCulture);
                     if (raw is ulong)
                         return ((ulong)raw).ToString(CultureInfo.InvariantCulture);
@@ -503,7 +503,7 @@ namespace BrariBex.VisualStudio
             if (t.Type == JTokenType.Integer)
             {
                 object raw = ((JValue)t).Value;
-                if (raw is System.Numerics.BigInteger bi)
+                if (raw is BigInteger bi)
                 {
                     // An integer outside the long range returns null, which the callers treat as
                     // an absent field.

@@ -129,7 +129,7 @@ namespace BrariBex.VisualStudio
             JObject result = await _client.WithdrawInjectAsync(runAtWithdraw, wid).ConfigureAwait(false);
             // ok is true only when the server confirms success and reports withdrawn; false means
             // the item had already been delivered; null means the reply was missing or not ok.
-            bool? ok = (result?.Value<bool?>("ok") == true) ? result.Value<bool?>("withdrawn") : (bool?)null;
+            bool? ok = (result?.Value<bool?>("ok") == true) ? result.Value<bool?>("withdrawn") : null;
             RunState run = RunFor(convAtWithdraw);
             if (run != null && ok.HasValue)
             {

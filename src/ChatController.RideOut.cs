@@ -668,7 +668,7 @@ namespace BrariBex.VisualStudio
         {
             // Only the path from /api/artifacts/ on is kept and joined to this client's base URL,
             // so a link naming another host is still fetched from this server.
-            int i = (href ?? string.Empty).IndexOf("/api/artifacts/", System.StringComparison.Ordinal);
+            int i = (href ?? string.Empty).IndexOf("/api/artifacts/", StringComparison.Ordinal);
             if (i < 0) { Post(new { type = "error", message = "That is not a document link." }); return; }
             string urlPath = href.Substring(i);
             WorkspaceInfo ws = await SafeWorkspaceAsync();
@@ -745,7 +745,7 @@ namespace BrariBex.VisualStudio
             string[] segments = (href ?? string.Empty).Split(new[] { '?', '#' })[0].Split('/');
             string basename = segments.Length > 0 ? segments[segments.Length - 1] : string.Empty;
             // A basename that is not valid escaped text is kept as written.
-            try { basename = System.Uri.UnescapeDataString(basename); } catch (System.Exception) { /* keep as written */ }
+            try { basename = Uri.UnescapeDataString(basename); } catch (Exception) { /* keep as written */ }
             string fromLabel = CleanName(label);
             string fromBasename = CleanName(basename);
             // A label that already names a file wins over any extension the href carries.

@@ -169,7 +169,7 @@ namespace BrariBex.VisualStudio
             {
                 req.Context.Cwd = root;
                 var pk = await ProjectKeyAsync(root); if (!string.IsNullOrEmpty(pk)) req.Context.ProjectKey = pk;
-                var rules = await System.Threading.Tasks.Task.Run(() => LoadProjectRules(root)); if (!string.IsNullOrEmpty(rules)) req.Context.ProjectRules = rules;
+                var rules = await Task.Run(() => LoadProjectRules(root)); if (!string.IsNullOrEmpty(rules)) req.Context.ProjectRules = rules;
             }
 
             // The login this send goes out under — none when the account
@@ -596,7 +596,7 @@ namespace BrariBex.VisualStudio
                     if (how.Kind != "again") return how;             // done / stopped / taskGone / model_unavailable
                     if (ReportStopIfRequested(run)) return RideNext.Of("stopped");
                     if (how.Parked != null && how.Parked.Reason == "model_unavailable")
-                        return new ChatController.RideNext { Kind = "offer",
+                        return new RideNext { Kind = "offer",
                             RunId = how.Parked.RunIds.FirstOrDefault() ?? d.RunId };
                     // Failing differently is still not progress — keep counting.
                     if (how.Restart || how.Parked != null) restart = true;
@@ -612,22 +612,22 @@ namespace BrariBex.VisualStudio
         /// Continuation body for resuming a run: the conversation id, the
         /// workspace and the client's capabilities go into the `context`;
         /// client_tools marks the tools this app executes itself.
-        private async Task<Newtonsoft.Json.Linq.JObject> ResumeBodyAsync(string conv, RunState run)
+        private async Task<JObject> ResumeBodyAsync(string conv, RunState run)
         {
             var opts = await GetOptionsAsync();
             var ws = await SafeWorkspaceAsync();
-            var ctx = new Newtonsoft.Json.Linq.JObject
+            var ctx = new JObject
             {
                 ["cap_enforcement"] = opts.EnforceCapabilityTokens,
                 ["conversation_id"] = conv,
             };
             if (!string.IsNullOrEmpty(ws?.Root)) ctx["cwd"] = ws.Root;
             ctx["client_caps"] = ClientCapabilities.Json;
-            return new Newtonsoft.Json.Linq.JObject
+            return new JObject
             {
                 ["context"] = ctx,
                 ["client_tools"] = true,
-                ["client_machine_tools"] = new Newtonsoft.Json.Linq.JArray(LocalToolExecutor.MachineTools),
+                ["client_machine_tools"] = new JArray(LocalToolExecutor.MachineTools),
                 ["client_os"] = "windows",
                 ["approval_mode"] = run.Mode ?? ApprovalModeWire(opts),
                 ["supervisor_mode"] = run.Supervisor

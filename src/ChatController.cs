@@ -163,7 +163,7 @@ namespace BrariBex.VisualStudio
         }
 
         /// <summary>A fresh turn id: a GUID in its plain hyphenated form.</summary>
-        internal static string NewTurnId() => System.Guid.NewGuid().ToString("D");
+        internal static string NewTurnId() => Guid.NewGuid().ToString("D");
 
         /// <summary>The string, or null for anything else (a bool is not a
         /// receipt, even though JValue would call it one).</summary>
@@ -281,7 +281,7 @@ namespace BrariBex.VisualStudio
             // No pinned model means nothing can be stale.
             if (string.IsNullOrEmpty(selected)) return null;
             if (served == null)
-                return loaded ? selected : (string)null; // no listing asserted this
+                return loaded ? selected : null; // no listing asserted this
             bool any = false;
             foreach (var s in served)
             {
@@ -290,11 +290,11 @@ namespace BrariBex.VisualStudio
             }
             // A non-empty listing without the model is proof; an empty one is proof only when
             // loaded is true.
-            return any || loaded ? selected : (string)null;
+            return any || loaded ? selected : null;
         }
 
         private CallJournal Journal
-            => System.Threading.LazyInitializer.EnsureInitialized(ref _journal, () => new CallJournal(
+            => LazyInitializer.EnsureInitialized(ref _journal, () => new CallJournal(
                 string.IsNullOrEmpty(StoreDir) ? null : Path.Combine(StoreDir, "call-journal.jsonl"), null));
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace BrariBex.VisualStudio
                 try { f.Dispose(); } catch { }
         }
 
-        private ChatController.RunState RunFor(string conv)
+        private RunState RunFor(string conv)
             => conv != null && _runs.TryGetValue(conv, out var r) ? r : null;
 
         // One run leaves the store: forget the worker, let go of the claim,
@@ -512,7 +512,7 @@ namespace BrariBex.VisualStudio
                 Post(new
                 {
                     type = "modelActivity",
-                    processing = m?["processing"] is JValue pj && pj.Type == JTokenType.Boolean ? pj : (JToken)JValue.CreateNull(),
+                    processing = m?["processing"] is JValue pj && pj.Type == JTokenType.Boolean ? pj : JValue.CreateNull(),
                     attributable = m?["attributable"] ?? JValue.CreateNull(),
                     others = m?["others"] ?? JValue.CreateNull(),
                     models = m?["models"] is JArray a ? a : new JArray(),

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 
 namespace BrariBex.VisualStudio
@@ -139,7 +140,7 @@ namespace BrariBex.VisualStudio
                 // Delivery runs off the caller's thread so a slow or down receiver never blocks
                 // the host. The task is not awaited, and all its failures end in the spool or are
                 // swallowed.
-                System.Threading.Tasks.Task.Run(() => DeliverOrSpoolAsync(json, key));
+                Task.Run(() => DeliverOrSpoolAsync(json, key));
             }
             catch { /* never throw */ }
         }
@@ -208,7 +209,7 @@ namespace BrariBex.VisualStudio
         // === spool-then-send (§5) ===
 
         /// <summary>Deliver now; on failure OR an unconfigured inbox, spool so a later flush tries again.</summary>
-        private static async System.Threading.Tasks.Task DeliverOrSpoolAsync(string json, string key)
+        private static async Task DeliverOrSpoolAsync(string json, string key)
         {
             // Any false from DeliverAsync spools, including an unconfigured inbox.
             if (await DeliverAsync(json).ConfigureAwait(false) != false) return;
@@ -221,7 +222,7 @@ namespace BrariBex.VisualStudio
         /// unconfigured inbox/token is "not delivered", never "delivered". ONE definition shared
         /// by <see cref="DeliverOrSpoolAsync"/> and <see cref="FlushAsync"/> — no second copy of this logic.
         /// </summary>
-        private static async System.Threading.Tasks.Task<bool?> DeliverAsync(string json)
+        private static async Task<bool?> DeliverAsync(string json)
         {
             var baseUrl = _baseUrl();
             var token = _token();
@@ -307,7 +308,7 @@ namespace BrariBex.VisualStudio
         /// Once-per-session (§5): try to deliver every spooled event, keep whatever still
         /// fails, and rewrite the file in place (delete when empty). Returns how many were sent.
         /// </summary>
-        public static async System.Threading.Tasks.Task<int> FlushAsync()
+        public static async Task<int> FlushAsync()
         {
             // Without configuration the spool is left untouched, so pending events wait for a
             // later session.

@@ -56,7 +56,7 @@ namespace BrariBex.VisualStudio
         /// Only an integer token equal to 1 counts. A string "1", a boolean true or a float 1.0 do
         /// not.
         /// </summary>
-        public static bool From(Newtonsoft.Json.Linq.JObject features) => features?["server_transcript"] is Newtonsoft.Json.Linq.JToken t && t.Type == Newtonsoft.Json.Linq.JTokenType.Integer && (long)t == 1L;
+        public static bool From(JObject features) => features?["server_transcript"] is JToken t && t.Type == JTokenType.Integer && (long)t == 1L;
         public bool Allows(string url, string account) => Advertised && !string.IsNullOrEmpty(account) && account == Account && Norm(url) == Url;
         /// <summary>
         /// Null becomes empty. Whitespace is trimmed before the trailing slashes, then the result
@@ -89,7 +89,7 @@ namespace BrariBex.VisualStudio
         /// <summary>
         /// Each capability string becomes one item of the JArray.
         /// </summary>
-        public static Newtonsoft.Json.Linq.JArray Json { get { object[] caps = All; return new Newtonsoft.Json.Linq.JArray(caps); } }
+        public static JArray Json { get { object[] caps = All; return new JArray(caps); } }
     }
 
     /// <summary>One step in the loop's events[] array.</summary>

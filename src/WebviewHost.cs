@@ -110,10 +110,9 @@ namespace BrariBex.VisualStudio
         {
             if (message == null) return;
 
-            string json;
             // Serializing on the caller's thread means a serialization error reaches the caller,
             // not the fire-and-forget task.
-            json = JsonConvert.SerializeObject(message);
+            var json = JsonConvert.SerializeObject(message);
 
             Forget(ThreadHelper.JoinableTaskFactory.RunAsync(async () =>
             {
@@ -154,7 +153,7 @@ namespace BrariBex.VisualStudio
             }).Task);
         }
 
-        // ---------------------------------------------------------------- 内部
+        // ---------------------------------------------------------------- internals
 
         private void OnWebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
@@ -362,15 +361,15 @@ namespace BrariBex.VisualStudio
         private static int Clamp(int v) => v < 0 ? 0 : (v > 255 ? 255 : v);
 
         /// <summary>Best-effort fire-and-forget that observes/suppresses exceptions.</summary>
-        private static void Forget(System.Threading.Tasks.Task task)
+        private static void Forget(Task task)
         {
             if (task == null) return;
             // The continuation reads the exception so a faulted fire-and-forget task never
             // surfaces as an unobserved task exception; it runs only on fault.
             task.ContinueWith(
                 t => { _ = t.Exception; /* observe */ },
-                System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted
-                | System.Threading.Tasks.TaskContinuationOptions.ExecuteSynchronously);
+                TaskContinuationOptions.OnlyOnFaulted
+                | TaskContinuationOptions.ExecuteSynchronously);
         }
     }
 }
