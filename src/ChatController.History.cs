@@ -693,9 +693,9 @@ namespace BrariBex.VisualStudio
         {
             await ThreadHelper.JoinableTaskFactory.SwitchToMainThreadAsync();
             string msg = string.IsNullOrEmpty(detail) ? question : question + "\n\n" + detail;
-            // 1 is IDOK. Cancel is the default button, so pressing Enter declines.
+            // Cancel is the default button, so pressing Enter declines.
             return VsShellUtilities.ShowMessageBox(_pkg, msg, "BrariBex",
-                icon, OLEMSGBUTTON.OLEMSGBUTTON_OKCANCEL, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_SECOND) == 1;
+                icon, OLEMSGBUTTON.OLEMSGBUTTON_OKCANCEL, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_SECOND) == NativeIdOk;
         }
 
         private async Task NotifyAsync(string text, OLEMSGICON icon)
