@@ -12,18 +12,17 @@ using System.Xml.Linq;
 namespace BrariBex.VisualStudio
 {
     /// <summary>
-    /// Error telemetry for the Visual Studio build
-    /// (docs/plans/error-reporting-plan.md, slice 6). NEVER throws and NEVER disturbs the host.
+    /// Error telemetry for the Visual Studio build. NEVER throws and NEVER disturbs the host.
     ///
     /// Base URL + token are Settings/Preferences-only via <see cref="Configure"/>; unset => no
     /// network. Always redacted before leaving the process. Bounded (message/stack truncated, dedupe 1 min).
     ///
-    /// Outbox (§5, spool-then-send): every event that cannot be delivered right now
+    /// Outbox (spool-then-send): every event that cannot be delivered right now
     /// (network down, VS offline, receiver down) is appended to a single JSON-Lines spool at
     /// <c>%LOCALAPPDATA%\BrariBex\pending-reports.json</c> (bounds: 50 records / 1 MiB). The
     /// host flushes the spool once per session (see <see cref="FlushAsync"/>),
     /// rewriting it in place and deleting it when empty.
-    /// A per-event success expectation is forbidden (§4.2).
+    /// A per-event success expectation is forbidden.
     /// </summary>
     internal static class ErrorReporter
     {
@@ -33,7 +32,7 @@ namespace BrariBex.VisualStudio
         private static readonly Dictionary<string, DateTime> Recent = new Dictionary<string, DateTime>();
         private static readonly object SpoolGate = new object();
 
-        // §6 bounds.
+        // Spool bounds.
         private const int MaxRecords = 50;
         private const long MaxBytes = 1024 * 1024; // 1 MiB
 
@@ -74,7 +73,7 @@ namespace BrariBex.VisualStudio
             catch { return string.Empty; }
         }
 
-        // §5: single spool file under LocalAppData.
+        // A single spool file under LocalAppData.
         private static string SpoolPath
         {
             get
@@ -129,7 +128,7 @@ namespace BrariBex.VisualStudio
                 if (message.Length > 4000) message = message.Substring(0, 4000);
                 if (stack.Length > 20000) stack = stack.Substring(0, 20000);
 
-                // Dedupe key is app + exception type + op + the first 300 chars of the redacted stack, digits normalized (§5).
+                // Dedupe key is app + exception type + op + the first 300 chars of the redacted stack, digits normalized.
                 var topFrame = stack.Length > 300 ? stack.Substring(0, 300) : stack;
                 // Digits are folded to 0 so line numbers and addresses don't split one crash into
                 // many keys. For example, "line 42" and "line 57" both become "line 0".
@@ -206,7 +205,7 @@ namespace BrariBex.VisualStudio
                 + "}";
         }
 
-        // === spool-then-send (§5) ===
+        // === spool-then-send ===
 
         /// <summary>Deliver now; on failure OR an unconfigured inbox, spool so a later flush tries again.</summary>
         private static async Task DeliverOrSpoolAsync(string json, string key)
@@ -301,11 +300,11 @@ namespace BrariBex.VisualStudio
             catch { return new List<string>(); }
         }
 
-        /// <summary>Pending record count (clearly labelled "pending" in the UI per §5).</summary>
+        /// <summary>Pending record count (clearly labelled "pending" in the UI).</summary>
         public static int PendingCount() => ReadSpool().Count;
 
         /// <summary>
-        /// Once-per-session (§5): try to deliver every spooled event, keep whatever still
+        /// Once per session: try to deliver every spooled event, keep whatever still
         /// fails, and rewrite the file in place (delete when empty). Returns how many were sent.
         /// </summary>
         public static async Task<int> FlushAsync()

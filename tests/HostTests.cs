@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BrariBex.Tests
 {
-    // Jobs 1, 2, 15, 17 (design.md §8) and the rules the error reports rest on.
+    // Opening the panel, the options, error reports and the theme, and the rules the error reports rest on.
     public class HostTests
     {
         private static string Spool => Path.Combine(Fixture.Store, "pending-reports.json");
@@ -43,7 +43,7 @@ namespace BrariBex.Tests
             public override string StackTrace => _stack;
         }
 
-        // Job 1: the command opens the tool window, the page loads and is themed, `ready` is answered with `state`.
+        // The command opens the tool window, the page loads and is themed, `ready` is answered with `state`.
         [Fact]
         public void OpenChatPanel()
         {
@@ -60,7 +60,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 2: the options page's settings are read by the package and the chat, and a change is followed.
+        // The options page's settings are read by the package and the chat, and a change is followed.
         [Fact]
         public void OptionsAreUsed()
         {
@@ -83,7 +83,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 15: a report is redacted, kept once in the spool while the inbox cannot be reached, and sent when
+        // A report is redacted, kept once in the spool while the inbox cannot be reached, and sent when
         // the package loads again.
         [Fact]
         public void ErrorReportsAreSpooledAndFlushedAtLoad()
@@ -112,7 +112,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 17: the panel's CSS variables follow the VS theme, on navigation and on a theme change.
+        // The panel's CSS variables follow the VS theme, on navigation and on a theme change.
         [Fact]
         public void PanelFollowsTheme()
         {

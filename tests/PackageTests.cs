@@ -12,7 +12,8 @@ using Xunit;
 
 namespace BrariBex.Tests
 {
-    // Jobs 3, 10, 11, 12, 13, 14, 16, 18 (design.md §8) and the rules the store, sign-in and documents rest on.
+    // Sign-in, history, models, attachments, dictation, documents, governance and the approval mode, and the rules
+    // the store, sign-in and documents rest on.
     public class PackageTests
     {
         private static T Call<T>(string name, params object[] args)
@@ -48,7 +49,7 @@ namespace BrariBex.Tests
             });
         }
 
-        // Job 3: sign in with URL, directory, user, password and second factor; a token near expiry is renewed on
+        // Sign in with URL, directory, user, password and second factor; a token near expiry is renewed on
         // the next send; an expired token signs out.
         [Fact]
         public void SignInRenewAndExpire()
@@ -81,7 +82,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 10: history opens, renames and deletes stored chats; new chat; the store is per account; a damaged
+        // History opens, renames and deletes stored chats; new chat; the store is per account; a damaged
         // store is set aside with a notice.
         [Fact]
         public void HistoryOpenRenameDeleteAndDamage()
@@ -139,7 +140,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 11: list, switch to a model and back to the server default, refresh, activity; a pinned model that is
+        // List, switch to a model and back to the server default, refresh, activity; a pinned model that is
         // gone is reset with a notice.
         [Fact]
         public void ModelsSwitchRefreshAndActivity()
@@ -173,7 +174,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 12: attach a text file, upload and remove a document, insert a file reference, attach an image.
+        // Attach a text file, upload and remove a document, insert a file reference, attach an image.
         [Fact]
         public void AttachFileDocumentReferenceImage()
         {
@@ -212,7 +213,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 13: dictation with an id (language passed on) and a plain transcription without one; over 25 MB is refused.
+        // Dictation with an id (language passed on) and a plain transcription without one; over 25 MB is refused.
         [Fact]
         public void Dictation()
         {
@@ -236,7 +237,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 14: a document the agent made is downloaded into the solution folder once; an expired link says so.
+        // A document the agent made is downloaded into the solution folder once; an expired link says so.
         [Fact]
         public void OpenDocument()
         {
@@ -259,7 +260,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 16: the features are read; endpoint control on (admin) sends an endpoint scan, off (alice) sends none.
+        // The features are read; endpoint control on (admin) sends an endpoint scan, off (alice) sends none.
         [Fact]
         public void GovernanceFollowsEndpointControl()
         {
@@ -287,7 +288,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 18: the approval mode chosen in the panel is what `state` says and what the next send runs under.
+        // The approval mode chosen in the panel is what `state` says and what the next send runs under.
         [Fact]
         public void ApprovalModeChosenInPanel()
         {

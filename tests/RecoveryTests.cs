@@ -15,13 +15,14 @@ using Xunit;
 
 namespace BrariBex.Tests
 {
-    // Jobs 6, 9 and 11's waiting line and round preview (design.md §8), then the rules riding out rests on.
+    // Approvals and questions, riding out an outage, the waiting line and round preview, then the rules riding out
+    // rests on.
     public class RecoveryTests
     {
-        // Job 6: approve an action and deny another, with "always"; answer a question by choice and by free text;
+        // Approve an action and deny another, with "always"; answer a question by choice and by free text;
         // an answer the appliance refuses with 400 puts the question back with its message.
         [Fact]
-        public void Job6_approvals_and_questions_go_to_the_appliance_and_their_answers_come_back()
+        public void Approvals_and_questions_go_to_the_appliance_and_their_answers_come_back()
         {
             using (var chat = new Chat())
             {
@@ -48,11 +49,11 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 9: a cut stream is followed again without repeating what was shown; a 503 brings the serverWait banner
+        // A cut stream is followed again without repeating what was shown; a 503 brings the serverWait banner
         // and, 3 minutes on, taskGone; a run parked for model_unavailable is offered and resumed; on "ready" after
         // a restart a run still working is followed again and one waiting on the person is offered back.
         [Fact]
-        public async Task Job9_a_run_is_ridden_through_cuts_outages_parks_and_restarts()
+        public async Task A_run_is_ridden_through_cuts_outages_parks_and_restarts()
         {
             using (var chat = new Chat())
             {
@@ -101,10 +102,10 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 11: while a continuation is held, the waiting line comes and goes (model_busy) and the run's tokens are
+        // While a continuation is held, the waiting line comes and goes (model_busy) and the run's tokens are
         // previewed until the round answers (previewEnd).
         [Fact]
-        public void Job11_a_held_round_shows_the_waiting_line_and_a_preview()
+        public void A_held_round_shows_the_waiting_line_and_a_preview()
         {
             using (var chat = new Chat())
             {

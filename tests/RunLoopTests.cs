@@ -13,7 +13,8 @@ using Xunit;
 
 namespace BrariBex.Tests
 {
-    // Jobs 4, 5, 7, 8, 19 (design.md §8) and the rules the run loop and the machine tools rest on.
+    // Sending, the machine tools, stop, follow-ups and the claims ledger, and the rules the run loop and the machine
+    // tools rest on.
     public class RunLoopTests
     {
         // ---------------- jobs ----------------
@@ -22,7 +23,7 @@ namespace BrariBex.Tests
 
         private static string Answer(Chat chat) => (string)Final(chat)["text"];
 
-        // Job 4: signed out says so; an empty send does nothing; the message goes out with the workspace root,
+        // Signed out says so; an empty send does nothing; the message goes out with the workspace root,
         // active file and selection, an @reference, a document, an image, the project rules and the recent
         // conversation, the answer comes back, and both are kept in the conversation's history.
         [Fact]
@@ -73,7 +74,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 5: read, ls, write and run rounds run here and their results go back; in ask mode a write opens the
+        // Read, ls, write and run rounds run here and their results go back; in ask mode a write opens the
         // diff and asks, and Cancel declines it; a call whose token does not verify is refused and not run; an
         // unsigned box's calls run only with "Allow unsigned (dev)".
         [Fact]
@@ -141,7 +142,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 7: Stop ends a run: the panel gets stopAnswered and "(stopped)", and the run's steps say stopped.
+        // Stop ends a run: the panel gets stopAnswered and "(stopped)", and the run's steps say stopped.
         [Fact]
         public void StopRun()
         {
@@ -162,7 +163,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 8: a follow-up sent while a run works reaches it and is recorded once; a queued one is withdrawn;
+        // A follow-up sent while a run works reaches it and is recorded once; a queued one is withdrawn;
         // the run's steps are read.
         [Fact]
         public void FollowUpWithdrawAndSteps()
@@ -191,7 +192,7 @@ namespace BrariBex.Tests
             }
         }
 
-        // Job 19: at a tool checkpoint the panel gets every tool step the loop's messages claim, the conversation's
+        // At a tool checkpoint the panel gets every tool step the loop's messages claim, the conversation's
         // earlier runs included, each tagged with what this machine's journal shows: the write that ran here done,
         // the read not yet run none. The round itself is shown as it arrives on the stream.
         [Fact]
@@ -216,7 +217,7 @@ namespace BrariBex.Tests
 
         // ---------------- rules ----------------
 
-        // runloop.md §3.3: enforcement, box key, unsigned box with and without "Allow unsigned (dev)", missing token,
+        // The capability check: enforcement, box key, unsigned box with and without "Allow unsigned (dev)", missing token,
         // and a token that does not verify.
         [Theory]
         [InlineData(false, false, "none", "", null)]
