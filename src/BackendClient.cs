@@ -764,7 +764,7 @@ namespace BrariBex.VisualStudio
                     int? status = resp == null ? (int?)null : (int)resp.StatusCode;
                     // The server's Retry-After takes precedence. Without a response, or without
                     // that header, the client's own backoff is used and the attempt count grows.
-                    int delay = (resp == null ? (int?)null : Recovery.RetryAfterMs(resp)) ??
+                    int delay = (resp == null ? null : Recovery.RetryAfterMs(resp)) ??
                                 Recovery.BackoffMs(++attempt);
                     // The retried response is disposed before sleeping so its connection goes back
                     // to the pool.
